@@ -176,7 +176,7 @@ namespace Wave.UserInterface2
 
 				if (polmgr != null)
 				{
-					polcol = polmgr.GetPolicyCollection("EMBASSY Security Setup",Wave.ESC.Policy.PolicyManager.PolicyType.Policy,Wave.ESC.Policy.PolicyManager.Scope.User);
+					polcol = polmgr.GetPolicyCollection("EMBASSY Security Setup",Wave.ESC.Policy.PolicyManager.PolicyType.POLICY,Wave.ESC.Policy.PolicyManager.Scope.USER);
 					
 					if (polcol != null)
 					{
@@ -212,7 +212,7 @@ namespace Wave.UserInterface2
 
 				if (polmgrpref != null)
 				{
-					Wave.ESC.Policy.PolicyCollection polcolpref = polmgrpref.GetPolicyCollection("EMBASSY Security Setup",Wave.ESC.Policy.PolicyManager.PolicyType.Preference,Wave.ESC.Policy.PolicyManager.Scope.User);
+					Wave.ESC.Policy.PolicyCollection polcolpref = polmgrpref.GetPolicyCollection("EMBASSY Security Setup",Wave.ESC.Policy.PolicyManager.PolicyType.PREFERENCE,Wave.ESC.Policy.PolicyManager.Scope.USER);
 					if (polcolpref != null)
 					{
 						Wave.ESC.Policy.Policy polpref;

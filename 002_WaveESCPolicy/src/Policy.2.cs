@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-using Wave.Configuration;
 
 namespace Wave.ESC.Policy
 {
@@ -50,11 +49,12 @@ namespace Wave.ESC.Policy
 		{
 			try
 			{
-				// The same policy area is read three times, once per scope, so user, machine and
-				// combined settings can be consulted separately.
-				bothPolicies = manager.GetPolicyCollection("Embassy Security Center", PolicyManager.Scope.User_Machine);
-				userPolicies = manager.GetPolicyCollection("Embassy Security Center", PolicyManager.Scope.User);
-				machinePolicies = manager.GetPolicyCollection("Embassy Security Center", PolicyManager.Scope.Machine);
+				// The same policy area is read three times, so user, machine and combined settings
+				// can be consulted separately; PolicyManager has no combined scope, so that read
+				// takes the machine policies, which win over the user's.
+				bothPolicies = manager.GetPolicyCollection("Embassy Security Center", PolicyManager.PolicyType.POLICY, PolicyManager.Scope.MACHINE);
+				userPolicies = manager.GetPolicyCollection("Embassy Security Center", PolicyManager.PolicyType.POLICY, PolicyManager.Scope.USER);
+				machinePolicies = manager.GetPolicyCollection("Embassy Security Center", PolicyManager.PolicyType.POLICY, PolicyManager.Scope.MACHINE);
 			}
 			catch 
 			{

@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using Wave.Configuration;
+using Wave.ESC.Policy;
 
 namespace Wave.ESC.PVMgr
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using Wave.Configuration;
+using Wave.ESC.Policy;
 
 namespace Wave.ESC.PVMgr
 {
