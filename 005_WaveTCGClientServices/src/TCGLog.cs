@@ -125,7 +125,7 @@ namespace Wave.TCG.ClientServices
 		/// <param name="LogLevel">message type</param>
 		/// <param name="Message">message to be logged</param>
 		/// <param name="ErrCode">CAPI error</param>
-		static public void WriteLogEntry(TCGLogLevel LogLevel, string Message, long ErrCode)
+		static public void WriteLogEntry(TCGLogLevel LogLevel, string Message, long ErrCode = 0)
 		{
 			string StackTrace=null;
 
@@ -166,9 +166,7 @@ namespace Wave.TCG.ClientServices
 				// FormattedString can not be null.  It can be an empty string.
 				if( ! TCGLog.CreateMsg(LogLevel, Message, ErrCode, out writeString))
 				{
-					// On this path the mutex is released here and then again in finally. The
-					// second release throws, because the mutex is no longer owned.
-					_m.ReleaseMutex();
+					// finally releases the mutex.
 					return;
 				}
 

@@ -3,9 +3,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 
-using Wave.TCG.ClientServices.TrustedPlatformUtil;
-using Wave.TCG.ClientServices.CryptoManagerLib;
-using Wave.TCG.ClientServices.TrustedPlatformManager;
 
 namespace Wave.TCG.ClientServices
 {
