@@ -18,7 +18,8 @@ namespace Example
 			}
 			try
 			{
-				if (UserInterfaceCommands.Run(args) || PolicyCommands.Run(args) || PasswordVaultCommands.Run(args) || TpmCommands.Run(args))
+				if (UserInterfaceCommands.Run(args) || PolicyCommands.Run(args) || PasswordVaultCommands.Run(args) || DataEncryptionCommands.Run(args)
+					|| TpmCommands.Run(args))
 					return 0;
 				Console.WriteLine("unknown command: " + args[0]);
 				return 2;
