@@ -503,9 +503,8 @@ namespace Wave.ESC.Policy
                     if (subKey != null)
                     {
                         _Print("EnsureProperCAD".ToCharArray(), "Found disabled in registry".ToCharArray());
-                        // The value name read here is the key path, not "DisableCAD"; a null
-                        // result makes the cast throw, and the catch logs it.
-                        UInt64 tempVal = (UInt64)subKey.GetValue(sDisableCADPath);
+                        // A missing DisableCAD value makes the cast throw, and the catch logs it.
+                        int tempVal = (int)subKey.GetValue("DisableCAD");
 
 
                         RegistryKey cacheKey = lmKey.OpenSubKey(sCADCache, true);
@@ -536,7 +535,7 @@ namespace Wave.ESC.Policy
         }
 
         /// <summary>
-        /// Copies the cached DisableCAD back to Winlogon; a missing or non-QWORD cached value
+        /// Copies the cached DisableCAD back to Winlogon; a missing or non-DWORD cached value
         /// throws and is only logged.
         /// </summary>
         public void RestoreCAD()
@@ -549,13 +548,13 @@ namespace Wave.ESC.Policy
                 if (subKey != null)
                 {
 
-                    UInt64 tempVal = (UInt64)subKey.GetValue("DisableCAD");
+                    int tempVal = (int)subKey.GetValue("DisableCAD");
 
                     RegistryKey winkey = lmKey.OpenSubKey(sDisableCADPath, true);
                     if (winkey != null)
                     {
                         _Print("RestoreCAD".ToCharArray(), "restoring CAD".ToCharArray());
-                        winkey.SetValue("DisableCAD", (UInt64)tempVal);
+                        winkey.SetValue("DisableCAD", tempVal);
                         winkey.Close();
                     }
                     subKey.Close();
