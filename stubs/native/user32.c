@@ -95,8 +95,11 @@ void *FindWindow(const char *className, const char *windowName)
 	if (!d || !windowName || !XQueryTree(d, DefaultRootWindow(d), &root, &parent, &children, &n))
 		return NULL;
 	for (i = n; !found && i > 0; i--)
-		if (GetWindowText((int)children[i - 1], text, sizeof text) >= 0 && strcmp(text, windowName) == 0)
+	{
+		GetWindowText((int)children[i - 1], text, sizeof text);
+		if (strcmp(text, windowName) == 0)
 			found = (void *)children[i - 1];
+	}
 	if (children)
 		XFree(children);
 	return found;
