@@ -11,11 +11,6 @@ using Microsoft.Win32;
 using System.Configuration.Install;
 using System.Diagnostics;
 
-using Wave.TCG.ClientServices.TrustedPlatformManager;
-using Wave.TCG.ClientServices.KeyTransferManager;
-using Wave.TCG.ClientServices.MigrationManager;
-using Wave.TCG.ClientServices.TrustedPlatformUtil;
-using Wave.TCG.ClientServices.CryptoManagerLib;
 
 namespace Wave.TCG.ClientServices
 {

@@ -24,6 +24,8 @@ namespace TrustedPlatformManager
 	{
 		string TpmVersion { get; }
 		string TpmVendor { get; }
+		string TssVersion { get; }
+		string TssVendor { get; }
 		bool Enabled { get; }
 		bool Owned { get; }
 		bool Activated { get; }
@@ -41,6 +43,8 @@ namespace TrustedPlatformManager
 
 		public string TpmVersion { get { return TpmState.Load()["version"]; } }
 		public string TpmVendor { get { return TpmState.Load()["vendor"]; } }
+		public string TssVersion { get { return TpmState.Load()["tssversion"]; } }
+		public string TssVendor { get { return TpmState.Load()["tssvendor"]; } }
 		public bool Enabled { get { return TpmState.Load().Is("enabled"); } }
 		public bool Owned { get { return TpmState.Load().Is("owned"); } }
 		public bool Activated { get { return TpmState.Load().Is("activated"); } }
@@ -108,7 +112,7 @@ namespace TrustedPlatformManager
 			return state.Is("lockout") ? TPM_E_DEFEND_LOCK_RUNNING : 0;
 		}
 
-		static string Message(int code)
+		internal static string Message(int code)
 		{
 			switch (code)
 			{

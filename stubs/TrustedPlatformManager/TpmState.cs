@@ -15,7 +15,8 @@ namespace TrustedPlatformManager
 		static readonly string[,] Defaults = {
 			{ "enabled", "1" }, { "activated", "1" }, { "owned", "0" }, { "ownerauth", "" },
 			{ "authsaved", "0" }, { "failures", "0" }, { "lockout", "0" }, { "warning", "1" },
-			{ "vendor", "STUB" }, { "version", "1.2" } };
+			{ "vendor", "STUB" }, { "version", "1.2" }, { "tssvendor", "STUB" }, { "tssversion", "1.2" },
+			{ "fips", "0" } };
 
 		/// <summary>Wrong owner passwords in a row that lock owner commands out.</summary>
 		const int MaxFailures = 3;
@@ -38,14 +39,20 @@ namespace TrustedPlatformManager
 			TpmState state = new TpmState();
 			for (int i = 0; i < Defaults.GetLength(0); i++)
 				state.values[Defaults[i, 0]] = Defaults[i, 1];
-			if (File.Exists(FileName))
-				foreach (string line in File.ReadAllLines(FileName))
+			Read(FileName, state.values);
+			return state;
+		}
+
+		/// <summary>Reads the name=value lines of a file, if there is one (also the key store's).</summary>
+		internal static void Read(string file, Dictionary<string, string> values)
+		{
+			if (File.Exists(file))
+				foreach (string line in File.ReadAllLines(file))
 				{
 					int eq = line.IndexOf('=');
 					if (eq > 0)
-						state.values[line.Substring(0, eq)] = line.Substring(eq + 1);
+						values[line.Substring(0, eq)] = line.Substring(eq + 1);
 				}
-			return state;
 		}
 
 		internal string this[string name]
@@ -66,11 +73,16 @@ namespace TrustedPlatformManager
 
 		internal void Save()
 		{
+			Write(FileName, values);
+		}
+
+		internal static void Write(string file, Dictionary<string, string> values)
+		{
 			StringBuilder text = new StringBuilder();
 			foreach (KeyValuePair<string, string> pair in values)
 				text.Append(pair.Key).Append('=').Append(pair.Value).Append('\n');
-			Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(FileName)));
-			File.WriteAllText(FileName, text.ToString());
+			Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
+			File.WriteAllText(file, text.ToString());
 		}
 
 		internal static string Digest(string password)
