@@ -18,7 +18,7 @@ namespace Example
 			}
 			try
 			{
-				if (UserInterfaceCommands.Run(args) || PolicyCommands.Run(args) || PasswordVaultCommands.Run(args) || TpmCommands.Run(args))
+				if (UserInterfaceCommands.Run(args) || PolicyCommands.Run(args) || PasswordVaultCommands.Run(args) || TpmCommands.Run(args) || KeyCommands.Run(args))
 					return 0;
 				Console.WriteLine("unknown command: " + args[0]);
 				return 2;
