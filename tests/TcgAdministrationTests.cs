@@ -6,7 +6,8 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Points the TPM stand-in (managed and tcg15) at a new state file, removed on Dispose.</summary>
+	/// <summary>Points the TPM stand-in (managed, tcg15 and the CSP) at a new state file, removed
+	/// with its key store on Dispose.</summary>
 	public class TpmFile : IDisposable
 	{
 		public readonly string Path = System.IO.Path.GetTempFileName();
@@ -21,9 +22,11 @@ namespace Tests
 			File.WriteAllText(Path, state.Replace(' ', '\n'));
 		}
 
-		public void Dispose()
+		public virtual void Dispose()
 		{
 			File.Delete(Path);
+			if (Directory.Exists(Path + ".keys"))
+				Directory.Delete(Path + ".keys", true);
 			Environment.SetEnvironmentVariable("TPM_STATE_FILE", null);
 		}
 	}
