@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using System.Configuration.Install;
 using System.Diagnostics;
 
-
 namespace Wave.TCG.ClientServices
 {
 	/// <summary>

@@ -1,5 +1,5 @@
 // The state of the TPM stand-in, kept in one small file that the managed stand-ins and native
-// tcg15 (native/tpm_state.h) share: TPM_STATE_FILE, else $HOME/.tpm-standin/state. One
+// tcg15 and advapi32 (native/tpm_state.h) share: TPM_STATE_FILE, else $HOME/.tpm-standin/state. One
 // "name=value" line each; a missing file or name has the value of a new TPM (Defaults).
 // The owner password is kept as the TPM keeps it: its SHA-1 digest (ownerauth, hex).
 using System;
