@@ -379,7 +379,7 @@ namespace Wave.TCG.ClientServices
                                    keyName.ToString(),
                                    WAVE_CSP_NAME,
                                    PROV_RSA_FULL,
-                                   CRYPT_DELETEKEYSET))
+                                   CRYPT_DELETEKEYSET | CRYPT_KEY_MACHINE))
             {
                 String lastError = crypt32API.GetWin32ErrorCode(Marshal.GetLastWin32Error());
                 TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgGSKS::DeleteAIK - " + lastError);

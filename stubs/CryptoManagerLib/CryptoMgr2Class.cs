@@ -26,8 +26,8 @@ namespace CryptoManagerLib
 		const string SrkUuid = "00000000000000000000000000000001";
 
 		/// <summary>Makes a 2048-bit identity key, key 2 of a new machine container named keyName
-		/// (else for its UUID), and returns the name. The CA's modulus would bind the identity
-		/// request, which this call does not hand back.</summary>
+		/// (else for its UUID), and returns the name; its key file records the public modulus. The
+		/// CA's modulus would bind the identity request, which this call does not hand back.</summary>
 		public string GenerateKey(string ownerPassword, byte[] caModulus, string keyName)
 		{
 			Authorize(ownerPassword);
@@ -47,8 +47,9 @@ namespace CryptoManagerLib
 			key.Values["parent"] = SrkUuid;
 			if (!key.Create())
 				throw new COMException("The key container exists.", NTE_EXISTS);
-			using (RSACryptoServiceProvider rsa = key.Open())
-				rsa.ExportParameters(false); // generates and keeps the key pair
+			using (RSACryptoServiceProvider rsa = key.Open()) // generates and keeps the key pair
+				key.Values["modulus"] = Convert.ToBase64String(rsa.ExportParameters(false).Modulus);
+			key.Save();
 			return key.Container;
 		}
 
@@ -105,7 +106,7 @@ namespace CryptoManagerLib
 				quote = rsa.SignData(tbqData, "SHA1");
 		}
 
-		static TpmState Authorize(string ownerPassword)
+		internal static TpmState Authorize(string ownerPassword)
 		{
 			TpmState state = TpmState.Load();
 			if (!state.Is("activated") || CPlatformManagerExClass.CheckOwner(state) != 0)
@@ -116,7 +117,7 @@ namespace CryptoManagerLib
 		}
 
 		/// <summary>Writes a TPM number: size bytes, most significant first.</summary>
-		static void Put(MemoryStream stream, int value, int size)
+		internal static void Put(MemoryStream stream, int value, int size)
 		{
 			for (int shift = (size - 1) * 8; shift >= 0; shift -= 8)
 				stream.WriteByte((byte)(value >> shift));

@@ -52,6 +52,12 @@ namespace TrustedPlatformManager
 			return true;
 		}
 
+		/// <summary>Writes the key's values back to its file.</summary>
+		internal void Save()
+		{
+			TpmState.Write(FileName, Values);
+		}
+
 		/// <summary>The key pair, made with the key's length when first used.</summary>
 		internal RSACryptoServiceProvider Open()
 		{

@@ -9,7 +9,9 @@
                            "name=value" lines: usage, flags (TPM key flags, 2 migratable), enc,
                            sig, length (bits), storage (1 user, 2 machine), uuid and parent (16
                            bytes in hex, in the UUID's written order; parent is the SRK, ...01,
-                           unless the parameters name another)
+                           unless the parameters name another), modulus (identity keys: the
+                           public modulus in base64, as the RSA provider's key pair file has it)
+     <container>/cert<n>   the certificate linked to key n (crypt32.c)
    The RSA key pair itself is kept by the RSA provider (RSACryptoServiceProvider) under the same
    container name, store and key number. */
 #include <dirent.h>
@@ -23,7 +25,9 @@
 #define CRYPT_NEWKEYSET			0x08
 #define CRYPT_DELETEKEYSET		0x10
 #define CRYPT_MACHINE_KEYSET	0x20
+#define PP_CONTAINER			6
 #define PP_TCG_KEYPARAM			257
+#define KP_KEY_ID				0x102
 #define ERROR_MORE_DATA			234
 #define NTE_BAD_ALGID			0x80090008
 #define NTE_BAD_FLAGS			0x80090009
@@ -126,7 +130,60 @@ static int make_container(char *dir)
 	return mkdir(dir, 0700) == 0;
 }
 
-static int delete_container(const char *dir)
+/* The modulus a key file records (identity keys). */
+static int read_modulus(const char *file, char *modulus, size_t size)
+{
+	char line[1024];
+	int found = 0;
+	FILE *f = fopen(file, "r");
+
+	if (f == NULL)
+		return 0;
+	while (!found && fgets(line, sizeof line, f) != NULL)
+		if (strncmp(line, "modulus=", 8) == 0) {
+			line[strcspn(line, "\n")] = '\0';
+			snprintf(modulus, size, "%s", line + 8);
+			found = 1;
+		}
+	fclose(f);
+	return found;
+}
+
+/* Removes the RSA provider's key pair of a key whose file records its modulus: Mono keeps each
+   pair as an XML file in its key pair folder of the machine or of the user. */
+static void forget_pair(const char *file, int machine)
+{
+	char modulus[1024], folder[4096], pair[4400], text[8192];
+	const char *config = getenv("XDG_CONFIG_HOME");
+	struct dirent *entry;
+	size_t n;
+	FILE *f;
+	DIR *d;
+
+	if (!read_modulus(file, modulus, sizeof modulus))
+		return;
+	if (machine)
+		snprintf(folder, sizeof folder, "/usr/share/.mono/keypairs");
+	else if (config != NULL && *config != '\0')
+		snprintf(folder, sizeof folder, "%s/.mono/keypairs", config);
+	else
+		snprintf(folder, sizeof folder, "%s/.config/.mono/keypairs", getenv("HOME") ? getenv("HOME") : "");
+	if ((d = opendir(folder)) == NULL)
+		return;
+	while ((entry = readdir(d)) != NULL) {
+		snprintf(pair, sizeof pair, "%s/%s", folder, entry->d_name);
+		if (entry->d_name[0] == '.' || (f = fopen(pair, "r")) == NULL)
+			continue;
+		n = fread(text, 1, sizeof text - 1, f);
+		fclose(f);
+		text[n] = '\0';
+		if (strstr(text, modulus) != NULL)
+			unlink(pair);
+	}
+	closedir(d);
+}
+
+static int delete_container(const char *dir, int machine)
 {
 	char file[4200];
 	struct dirent *entry;
@@ -137,6 +194,7 @@ static int delete_container(const char *dir)
 	while ((entry = readdir(d)) != NULL)
 		if (entry->d_name[0] != '.') {
 			snprintf(file, sizeof file, "%s/%s", dir, entry->d_name);
+			forget_pair(file, machine);
 			unlink(file);
 		}
 	closedir(d);
@@ -172,7 +230,7 @@ int CryptAcquireContextA(uintptr_t *phProv, const char *container, const char *p
 		(flags & CRYPT_MACHINE_KEYSET) ? "machine" : "user", container);
 	if (flags & CRYPT_DELETEKEYSET) {
 		*phProv = 0;
-		return delete_container(dir) ? 1 : fail(NTE_BAD_KEYSET);
+		return delete_container(dir, (flags & CRYPT_MACHINE_KEYSET) != 0) ? 1 : fail(NTE_BAD_KEYSET);
 	}
 	if (flags & CRYPT_NEWKEYSET) {
 		if (!make_container(dir))
@@ -201,12 +259,30 @@ int CryptSetProvParam(uintptr_t hProv, unsigned int param, const unsigned char *
 	return 1;
 }
 
-/* PP_TCG_KEYPARAM: the parameters of key number flags; a NULL data asks for the size only. */
+/* Hands out a parameter of size bytes: only its size for a NULL data. */
+static int give(unsigned char *data, unsigned int *len, const void *value, unsigned int size)
+{
+	unsigned int room = *len;
+
+	*len = size;
+	if (data == NULL)
+		return 1;
+	if (room < size)
+		return fail(ERROR_MORE_DATA);
+	memcpy(data, value, size);
+	return 1;
+}
+
+/* PP_CONTAINER: the container's name; PP_TCG_KEYPARAM: the parameters of key number flags; a NULL
+   data asks for the size only. */
 int CryptGetProvParam(uintptr_t hProv, unsigned int param, unsigned char *data, unsigned int *len, unsigned int flags)
 {
 	RSA_KEY_PARAMS rkp;
 	char file[4200];
+	const char *name = strrchr(((PROV *)hProv)->dir, '/') + 1;
 
+	if (param == PP_CONTAINER)
+		return give(data, len, name, strlen(name) + 1);
 	if (param != PP_TCG_KEYPARAM)
 		return fail(NTE_BAD_TYPE);
 	memset(&rkp, 0, sizeof rkp);
@@ -266,4 +342,31 @@ int CryptDestroyKey(uintptr_t hKey)
 {
 	free((KEY *)hKey);
 	return 1;
+}
+
+/* Opens key keySpec (1 exchange, 2 signature) of the container. */
+int CryptGetUserKey(uintptr_t hProv, unsigned int keySpec, uintptr_t *phKey)
+{
+	KEY *key = malloc(sizeof *key);
+
+	key_file(key->file, sizeof key->file, ((PROV *)hProv)->dir, keySpec);
+	if (access(key->file, F_OK) != 0) {
+		free(key);
+		return fail(NTE_NO_KEY);
+	}
+	*phKey = (uintptr_t)key;
+	return 1;
+}
+
+/* KP_KEY_ID: the key's UUID, 16 bytes in its written order; a NULL data asks for the size only. */
+int CryptGetKeyParam(uintptr_t hKey, unsigned int param, unsigned char *data, unsigned int *len, unsigned int flags)
+{
+	TCG_KEY_PARAMS p;
+
+	if (param != KP_KEY_ID)
+		return fail(NTE_BAD_TYPE);
+	memset(&p, 0, sizeof p);
+	if (!read_key(((KEY *)hKey)->file, &p))
+		return fail(NTE_NO_KEY);
+	return give(data, len, p.rgbKeyUuid, sizeof p.rgbKeyUuid);
 }

@@ -497,4 +497,309 @@ public class WvCertReqService : System.Web.Services.Protocols.SoapHttpClientProt
       }
     }
   }
+  
+  [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.3038")]
+  public delegate void RequestCCACertificateCompletedEventHandler(object sender, RequestCCACertificateCompletedEventArgs e);
+  
+  [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.3038")]
+  [System.Diagnostics.DebuggerStepThroughAttribute()]
+  [System.ComponentModel.DesignerCategoryAttribute("code")]
+  public class RequestCCACertificateCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+    
+    private object[] results;
+    
+    internal RequestCCACertificateCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+            base(exception, cancelled, userState) {
+      this.results = results;
+    }
+    
+    public int Result {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((int)(this.results[0]));
+      }
+    }
+    
+    public byte[] CCACertificate {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((byte[])(this.results[1]));
+      }
+    }
+  }
+  
+  [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.3038")]
+  public delegate void RequestACACertificateCompletedEventHandler(object sender, RequestACACertificateCompletedEventArgs e);
+  
+  [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.3038")]
+  [System.Diagnostics.DebuggerStepThroughAttribute()]
+  [System.ComponentModel.DesignerCategoryAttribute("code")]
+  public class RequestACACertificateCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+    
+    private object[] results;
+    
+    internal RequestACACertificateCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+            base(exception, cancelled, userState) {
+      this.results = results;
+    }
+    
+    public int Result {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((int)(this.results[0]));
+      }
+    }
+    
+    public byte[] ACACertificate {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((byte[])(this.results[1]));
+      }
+    }
+  }
+  
+  [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.3038")]
+  public delegate void SubmitCCACertRequestCompletedEventHandler(object sender, SubmitCCACertRequestCompletedEventArgs e);
+  
+  [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.3038")]
+  [System.Diagnostics.DebuggerStepThroughAttribute()]
+  [System.ComponentModel.DesignerCategoryAttribute("code")]
+  public class SubmitCCACertRequestCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+    
+    private object[] results;
+    
+    internal SubmitCCACertRequestCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+            base(exception, cancelled, userState) {
+      this.results = results;
+    }
+    
+    public int Result {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((int)(this.results[0]));
+      }
+    }
+    
+    public string Base64Certificate {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((string)(this.results[1]));
+      }
+    }
+    
+    public string DispMessage {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((string)(this.results[2]));
+      }
+    }
+    
+    public int DispID {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((int)(this.results[3]));
+      }
+    }
+    
+    public int RequestID {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((int)(this.results[4]));
+      }
+    }
+  }
+  
+  [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.3038")]
+  public delegate void GetPendingCCARequestCompletedEventHandler(object sender, GetPendingCCARequestCompletedEventArgs e);
+  
+  [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.3038")]
+  [System.Diagnostics.DebuggerStepThroughAttribute()]
+  [System.ComponentModel.DesignerCategoryAttribute("code")]
+  public class GetPendingCCARequestCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+    
+    private object[] results;
+    
+    internal GetPendingCCARequestCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+            base(exception, cancelled, userState) {
+      this.results = results;
+    }
+    
+    public int Result {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((int)(this.results[0]));
+      }
+    }
+    
+    public string Base64Certificate {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((string)(this.results[1]));
+      }
+    }
+    
+    public string DispMsg {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((string)(this.results[2]));
+      }
+    }
+    
+    public int DispID {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((int)(this.results[3]));
+      }
+    }
+  }
+  
+  [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.3038")]
+  public delegate void SubmitACACertRequestCompletedEventHandler(object sender, SubmitACACertRequestCompletedEventArgs e);
+  
+  [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.3038")]
+  [System.Diagnostics.DebuggerStepThroughAttribute()]
+  [System.ComponentModel.DesignerCategoryAttribute("code")]
+  public class SubmitACACertRequestCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+    
+    private object[] results;
+    
+    internal SubmitACACertRequestCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+            base(exception, cancelled, userState) {
+      this.results = results;
+    }
+    
+    public int Result {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((int)(this.results[0]));
+      }
+    }
+    
+    public string Base64Certificate {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((string)(this.results[1]));
+      }
+    }
+  }
+  
+  [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.3038")]
+  public delegate void RequestERASServerCertificateCompletedEventHandler(object sender, RequestERASServerCertificateCompletedEventArgs e);
+  
+  [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.3038")]
+  [System.Diagnostics.DebuggerStepThroughAttribute()]
+  [System.ComponentModel.DesignerCategoryAttribute("code")]
+  public class RequestERASServerCertificateCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+    
+    private object[] results;
+    
+    internal RequestERASServerCertificateCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+            base(exception, cancelled, userState) {
+      this.results = results;
+    }
+    
+    public int Result {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((int)(this.results[0]));
+      }
+    }
+    
+    public string Base64Certificate {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((string)(this.results[1]));
+      }
+    }
+  }
+  
+  [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.3038")]
+  public delegate void RequestQuoteNonceCompletedEventHandler(object sender, RequestQuoteNonceCompletedEventArgs e);
+  
+  [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.3038")]
+  [System.Diagnostics.DebuggerStepThroughAttribute()]
+  [System.ComponentModel.DesignerCategoryAttribute("code")]
+  public class RequestQuoteNonceCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+    
+    private object[] results;
+    
+    internal RequestQuoteNonceCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+            base(exception, cancelled, userState) {
+      this.results = results;
+    }
+    
+    public int Result {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((int)(this.results[0]));
+      }
+    }
+    
+    public string Base64EncodedNonce {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((string)(this.results[1]));
+      }
+    }
+  }
+  
+  [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.3038")]
+  public delegate void SubmitPKIIdentityCertRequestCompletedEventHandler(object sender, SubmitPKIIdentityCertRequestCompletedEventArgs e);
+  
+  [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.3038")]
+  [System.Diagnostics.DebuggerStepThroughAttribute()]
+  [System.ComponentModel.DesignerCategoryAttribute("code")]
+  public class SubmitPKIIdentityCertRequestCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+    
+    private object[] results;
+    
+    internal SubmitPKIIdentityCertRequestCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+            base(exception, cancelled, userState) {
+      this.results = results;
+    }
+    
+    public int Result {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((int)(this.results[0]));
+      }
+    }
+    
+    public string Base64Certificate {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((string)(this.results[1]));
+      }
+    }
+  }
+  
+  [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.3038")]
+  public delegate void SubmitPKICertifiedCertRequestCompletedEventHandler(object sender, SubmitPKICertifiedCertRequestCompletedEventArgs e);
+  
+  [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.3038")]
+  [System.Diagnostics.DebuggerStepThroughAttribute()]
+  [System.ComponentModel.DesignerCategoryAttribute("code")]
+  public class SubmitPKICertifiedCertRequestCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+    
+    private object[] results;
+    
+    internal SubmitPKICertifiedCertRequestCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+            base(exception, cancelled, userState) {
+      this.results = results;
+    }
+    
+    public int Result {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((int)(this.results[0]));
+      }
+    }
+    
+    public string Base64Certificate {
+      get {
+        this.RaiseExceptionIfNecessary();
+        return ((string)(this.results[1]));
+      }
+    }
+  }
 }
