@@ -75,8 +75,7 @@ static void base64(const unsigned char *data, long len, char *out)
 /* Reads the certificate behind a handle: its DER and the modulus of its subject public key. */
 static int load_cert(CERT *c, uintptr_t handle)
 {
-	void *lib = dlopen("libmono-btls-shared.so", RTLD_LAZY | RTLD_NOLOAD);
-	void *(*bio_new)(void);
+	void *lib, *(*bio_new)(void);
 	int (*raw_data)(uintptr_t, void *, int), (*bio_data)(void *, void **), (*bio_free)(void *);
 	const unsigned char *p, *end, *mod;
 	void *bio, *data;
@@ -85,7 +84,7 @@ static int load_cert(CERT *c, uintptr_t handle)
 	int i;
 
 	memset(c, 0, sizeof *c);
-	if (lib == NULL || handle == 0)
+	if (handle == 0 || (lib = dlopen("libmono-btls-shared.so", RTLD_LAZY | RTLD_NOLOAD)) == NULL)
 		return 0;
 	bio_new = dlsym(lib, "mono_btls_bio_mem_new");
 	raw_data = dlsym(lib, "mono_btls_x509_get_raw_data");
