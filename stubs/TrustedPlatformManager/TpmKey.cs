@@ -25,9 +25,10 @@ namespace TrustedPlatformManager
 			get { return Path.Combine(Store(Machine), Container, Number.ToString()); }
 		}
 
-		/// <summary>The key with this UUID in the machine or the user store, or null.</summary>
-		internal static TpmKey Find(Guid uuid)
+		/// <summary>The keys of the machine store, then of the user store.</summary>
+		internal static List<TpmKey> All()
 		{
+			List<TpmKey> keys = new List<TpmKey>();
 			foreach (bool machine in new bool[] { true, false })
 				if (Directory.Exists(Store(machine)))
 					foreach (string file in Directory.GetFiles(Store(machine), "?", SearchOption.AllDirectories))
@@ -37,9 +38,17 @@ namespace TrustedPlatformManager
 						key.Container = Path.GetFileName(Path.GetDirectoryName(file));
 						key.Number = int.Parse(Path.GetFileName(file));
 						TpmState.Read(file, key.Values);
-						if (key.Values["uuid"] == uuid.ToString("N"))
-							return key;
+						keys.Add(key);
 					}
+			return keys;
+		}
+
+		/// <summary>The key with this UUID in the machine or the user store, or null.</summary>
+		internal static TpmKey Find(Guid uuid)
+		{
+			foreach (TpmKey key in All())
+				if (key.Values["uuid"] == uuid.ToString("N"))
+					return key;
 			return null;
 		}
 
@@ -50,6 +59,25 @@ namespace TrustedPlatformManager
 				return false;
 			TpmState.Write(FileName, Values);
 			return true;
+		}
+
+		internal bool Exists
+		{
+			get { return File.Exists(FileName); }
+		}
+
+		/// <summary>Writes the key, also into a container that holds the other key number.</summary>
+		internal void Save()
+		{
+			TpmState.Write(FileName, Values);
+		}
+
+		/// <summary>Removes the key, and its container when that is left empty.</summary>
+		internal void Delete()
+		{
+			File.Delete(FileName);
+			if (Directory.GetFiles(Path.GetDirectoryName(FileName)).Length == 0)
+				Directory.Delete(Path.GetDirectoryName(FileName));
 		}
 
 		/// <summary>The key pair, made with the key's length when first used.</summary>
