@@ -116,7 +116,8 @@ namespace Wave.TCG.ClientServices
                 if (keyCol.Count == 0)
                     throw new COMException("E_NO_MIGRATABLE_KEYS", -10059);
 
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(keyCol);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(keyCol))
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(keyCol);
 
                 if (localArchive == false)
                 {
@@ -195,7 +196,7 @@ namespace Wave.TCG.ClientServices
                         ktmservice.Credentials = nc;
                         byte[] rawcert;
                         rawcert = ktmservice.GetServerCertificate();
-                        cert.Import(rawcert);
+                        cert = new X509Certificate2(rawcert);
 
                         try
                         {
@@ -249,7 +250,7 @@ namespace Wave.TCG.ClientServices
                         X509Certificate clientPubKey = new X509Certificate(cert);
                         string pubKeyStr = clientPubKey.GetPublicKeyString();
 
-                        int keylen = clientPubKey.GetPublicKey().Length;
+                        int keylen = cert.PublicKey.Key.KeySize / 8;
 
                         string data = pubKeyStr.Substring(18, (keylen * 2));
 
