@@ -19,7 +19,7 @@ namespace Example
 			try
 			{
 				if (UserInterfaceCommands.Run(args) || PolicyCommands.Run(args) || PasswordVaultCommands.Run(args) || DataEncryptionCommands.Run(args)
-					|| TpmCommands.Run(args) || KeyCommands.Run(args))
+					|| TpmCommands.Run(args) || KeyCommands.Run(args) || MigrationCommands.Run(args))
 					return 0;
 				Console.WriteLine("unknown command: " + args[0]);
 				return 2;
