@@ -68,7 +68,8 @@ namespace Tests
 			DeleteKey();
 			provider.Import(Name);
 			Assert.Equal(uuid, LoadedUuid());
-			Assert.Equal(-10054, Assert.Throws<COMException>(() => provider.Import(Name)).ErrorCode);
+			provider.Import(Name, 2);
+			Assert.Equal(uuid, LoadedUuid());
 			Assert.Equal(-10052, Assert.Throws<COMException>(() => provider.ImportWithNewGuid(Name, 2)).ErrorCode);
 
 			DeleteKey();

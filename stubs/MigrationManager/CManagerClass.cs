@@ -30,7 +30,7 @@ namespace MigrationManager
 	{
 		const int E_NO_TICKET = unchecked((int)0x80040301);
 		const int E_NOT_MIGRATABLE = unchecked((int)0x8004030A);
-		/// <summary>A key with the package's UUID, or in its container and key number, exists.</summary>
+		const int E_UUID_REGISTERED = unchecked((int)0x8004030C);
 		const int E_KEY_EXISTS = unchecked((int)0x8004030D);
 
 		readonly List<CMigrationTicket> tickets = new List<CMigrationTicket>();
@@ -132,8 +132,10 @@ namespace MigrationManager
 			key.Values["storage"] = key.Machine ? "2" : "1";
 			key.Values["uuid"] = new Guid(uuid).ToString("N");
 			key.Values["parent"] = new Guid(parentUuid).ToString("N");
-			if (key.Exists || TpmKey.Find(new Guid(uuid)) != null)
-				throw new COMException("The key exists.", E_KEY_EXISTS);
+			if (TpmKey.Find(new Guid(uuid)) != null)
+				throw new COMException("A key with this UUID is registered.", E_UUID_REGISTERED);
+			if (key.Exists)
+				throw new COMException("The container holds a key of this number.", E_KEY_EXISTS);
 			key.Save();
 			using (RSACryptoServiceProvider rsa = key.Open())
 			{
