@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Wave.TCG.ClientServices;
 
@@ -13,16 +12,8 @@ namespace Example
 	{
 		internal static bool Run(string[] args)
 		{
-			try
-			{
-				using (AnswerCredentials())
-					return Command(args);
-			}
-			catch (COMException e)
-			{
-				Console.WriteLine("failed: " + e.ErrorCode + " " + e.Message);
-				return true;
-			}
+			using (AnswerCredentials())
+				return Command(args);
 		}
 
 		static bool Command(string[] args)

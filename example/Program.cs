@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace Example
 {
@@ -23,6 +24,12 @@ namespace Example
 					return 0;
 				Console.WriteLine("unknown command: " + args[0]);
 				return 2;
+			}
+			catch (COMException e)
+			{
+				// What a COM server's failure looks like to the host: its HRESULT and message.
+				Console.WriteLine("failed: " + e.ErrorCode + " " + e.Message);
+				return 1;
 			}
 			catch (Exception e)
 			{

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using Wave.TCG.ClientServices;
 
@@ -11,19 +10,6 @@ namespace Example
 	static class TpmCommands
 	{
 		internal static bool Run(string[] args)
-		{
-			try
-			{
-				return Command(args);
-			}
-			catch (COMException e)
-			{
-				Console.WriteLine("failed: " + e.ErrorCode + " " + e.Message);
-				return true;
-			}
-		}
-
-		static bool Command(string[] args)
 		{
 			switch (args[0])
 			{
