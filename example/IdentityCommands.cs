@@ -30,13 +30,13 @@ namespace Example
 					// owner-password name label [aik-password]
 					// Windows always has LocalMachine\My; Mono makes it when first opened for writing.
 					new X509Store(StoreName.My, StoreLocation.LocalMachine).Open(OpenFlags.ReadWrite);
-					// The host releases the object as COM does: Dispose's ReleaseComObject needs a COM
-					// runtime, which Mono does not have.
 					string certificate;
 					TcgGSKS gsks = new TcgGSKS();
 					int code = args.Length > 4 ? gsks.CreateAIKEx(args[1], args[2], args[3], args[4], out certificate)
 						: gsks.CreateAIK(args[1], args[2], args[3], out certificate);
 					Console.WriteLine("CreateAIK" + (args.Length > 4 ? "Ex" : "") + ": " + Code(code));
+					// released when done, as the host releases the COM object
+					gsks.Dispose();
 					if (certificate.Length > 0)
 					{
 						X509Certificate2 aikCertificate = new X509Certificate2(Convert.FromBase64String(certificate));

@@ -98,6 +98,13 @@ namespace Tests
 		}
 
 		[Fact]
+		public void UserPolicy_SetCredsCreatesThePreferenceOnAnEmptyRegistry()
+		{
+			new UserPolicy().setCreds(9, 0);
+			Assert.Equal("PWD & BIO", Get(MachinePreference, "LogonPolicy"));
+		}
+
+		[Fact]
 		public void UserPolicy_SetRequiredCredsNeedsThePreference()
 		{
 			Assert.Equal(-1, new UserPolicy().setRequiredCreds(9));

@@ -41,7 +41,7 @@ namespace Tests
 			string log = File.ReadAllText(LogFile, Encoding.Unicode);
 			Assert.DoesNotContain("below", log);
 			Assert.DoesNotContain("unknown level", log);
-			Assert.Matches(@"(?m)^\d{4}/\d\d/\d\d \d\d:\d\d:\d\d\.\d{4} TZ\S+ E P:\[\d+\] T:\[\d+\] Description: kept Code: 42\r?$", log);
+			Assert.Matches(@"(?m)^\d{4}/\d\d/\d\d \d\d:\d\d:\d\d\.\d{3} TZ\S+ E P:\[\d+\] T:\[\d+\] Description: kept Code: 42\r?$", log);
 			Assert.Matches(@"(?m) W P:\[\d+\] T:\[\d+\] Description: warned\r?$", log);
 			Assert.Contains("Function:", log);
 		}

@@ -81,10 +81,9 @@ namespace Tests
 			Assert.True(admin.TpmOwned);
 			admin.ChangeOwnership();
 
-			// As written: the refusal keeps its message and leaves with -10054.
 			COMException e = Assert.Throws<COMException>(() => admin.TakeOwnership());
 			Assert.Equal("E_TPM_INVALID_STATE", e.Message);
-			Assert.Equal(-10054, e.ErrorCode);
+			Assert.Equal(-10058, e.ErrorCode);
 		}
 
 		[Theory]

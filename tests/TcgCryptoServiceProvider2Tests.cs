@@ -1,5 +1,7 @@
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using Wave.TCG.ClientServices;
 using Xunit;
 
@@ -64,6 +66,24 @@ namespace Tests
 			Assert.Equal(-10051, e.ErrorCode);
 			Assert.Equal(-10052, Assert.Throws<COMException>(() => csp.GenerateKey(Name, null, 2048, (int)KeyUsageType.USAGE_KEY_SIGNING, User, false, false)).ErrorCode);
 			Assert.True(File.Exists(KeyFile("user", 1)) && File.Exists(KeyFile("user", 2)));
+		}
+
+		[Fact]
+		public void UserKeyAfterAMachineKeyIsMadeInTheUserStore()
+		{
+			TcgCryptoServiceProvider2 csp = new TcgCryptoServiceProvider2();
+			csp.GenerateKey(Name, null, 1024, (int)KeyUsageType.USAGE_KEY_SIGNING, Machine, false, false);
+			csp.GenerateKey(Name + "u", null, 1024, (int)KeyUsageType.USAGE_KEY_SIGNING, User, false, false);
+			byte[] made = Modulus(csp);
+			TcgCryptoServiceProvider loaded = new TcgCryptoServiceProvider();
+			loaded.LoadKey(Name + "u", 2);
+			Assert.Equal(made, Modulus(loaded));
+		}
+
+		static byte[] Modulus(TcgCryptoServiceProvider csp)
+		{
+			FieldInfo rsa = typeof(TcgCryptoServiceProvider).GetField("rsaCsp", BindingFlags.NonPublic | BindingFlags.Instance);
+			return ((RSACryptoServiceProvider)rsa.GetValue(csp)).ExportParameters(false).Modulus;
 		}
 
 		[Theory]

@@ -207,6 +207,8 @@ namespace Tests
 			TcgGSKS gsks = new TcgGSKS();
 			Assert.Equal((int)CERTIFY_GENERATE_ERROR_CODE.CA_FAILED_OPERATION, gsks.CertifyAndGenerateSKAE(AikUuid(), "", Guid.NewGuid().ToString(), "", machine, Nonce, out skae));
 			Assert.Equal((int)CA_SERVER_ERROR_CODE.CA_BAD_AIK_INFO, gsks.CertifyAndGenerateSKAE(Guid.NewGuid().ToString(), "", AikUuid(), "", machine, Nonce, out skae));
+			Assert.NotEqual(0, gsks.CertifyAndGenerateSKAECNG(AikUuid(), "", "", "", Guid.NewGuid().ToString(), "", "", KEY_SPEC.KEYSPEC_AT_DECRYPT, machine, Nonce, out skae));
+			Assert.Equal("", skae);
 			Store().Remove(aik);
 			Assert.Equal((int)CSP_ERROR_CODE.AIK_INVALID, gsks.CertifyAndGenerateSKAE(AikUuid(), "", AikUuid(), "", machine, Nonce, out skae));
 			Assert.Equal("", skae);

@@ -71,6 +71,14 @@ namespace Tests
 			Assert.Equal("SecuritySetupPlugin Schema Not Found!", e.Message);
 		}
 
+		[Fact]
+		public void Plugin_InvalidDescriptorIsRefusedWithTheSchemasMessage()
+		{
+			File.WriteAllText(Path.Combine(folder, "plugin.xml"), Xml.Replace("<order>4</order>", ""));
+			Exception e = Assert.Throws<Exception>(() => new Plugin(folder, "p4"));
+			Assert.Contains("order", e.Message);
+		}
+
 		[Theory]
 		[InlineData("1.2", "1.1.9", true, false)]
 		[InlineData("1.0", "1", false, false)]

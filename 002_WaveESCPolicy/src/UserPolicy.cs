@@ -316,9 +316,9 @@ namespace Wave.ESC.Policy
             try
             {
                 String temp = String.Empty;
-                // Throws if machinePreferences is null, and the catch returns without creating
-                // anything.
-                Policy p = machinePreferences["LogonPolicy"];
+                Policy p = null;
+                if (machinePreferences != null)
+                    p = machinePreferences["LogonPolicy"];
                 if (p == null)
                 {
                     PolicyManager pm = new PolicyManager();

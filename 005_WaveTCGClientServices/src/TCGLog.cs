@@ -309,7 +309,7 @@ namespace Wave.TCG.ClientServices
 				StringBuilder oBuilder = new StringBuilder();
 
 				// The timestamp is UTC followed by the local offset. Milliseconds are padded to
-				// four digits, so 7 ms prints as 0007.
+				// three digits, so 7 ms prints as 007.
 				oBuilder.AppendFormat("{0}/{1}/{2} {3}:{4}:{5}.{6} TZ{7}",
 					oTime.Year,
 					oTime.Month.ToString("00"),
@@ -317,7 +317,7 @@ namespace Wave.TCG.ClientServices
 					oTime.Hour.ToString("00"),
 					oTime.Minute.ToString("00"),
 					oTime.Second.ToString("00"),
-					oTime.Millisecond.ToString("0000"),
+					oTime.Millisecond.ToString("000"),
 					oLocalTime.ToString("%z")
 					);
 

@@ -53,13 +53,9 @@ namespace Wave.TCG.ClientServices
 					throw new COMException("E_UNSPECIFIED", TA_TPM_GEN_ERROR - 54);
 				}
 			}
-			catch (System.Runtime.InteropServices.COMException COM_ex)
+			catch (System.Runtime.InteropServices.COMException)
 			{
-				// This catch also receives the COMExceptions raised inside the try, so every one
-				// leaves with -10054. Only the message text tells them apart.
-				if (COM_ex.Message != String.Empty)
-					throw new COMException(COM_ex.Message, TA_TPM_GEN_ERROR - 54);
-				throw new COMException("E_UNSPECIFIED", TA_TPM_GEN_ERROR - 54);
+				throw;
 			}
 
 			
@@ -101,8 +97,7 @@ namespace Wave.TCG.ClientServices
 			}
 			catch (System.Runtime.InteropServices.COMException)
 			{
-				// A bare rethrow keeps the codes -10055, -10057 and -10058 assigned above, unlike
-				// TakeOwnership().
+				// A bare rethrow keeps the codes -10055, -10057 and -10058 assigned above.
 				throw;
 			}
 			catch (Exception ex)

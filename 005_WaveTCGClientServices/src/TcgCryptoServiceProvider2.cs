@@ -146,6 +146,10 @@ namespace Wave.TCG.ClientServices
                 {
                     this.cspParams.Flags = CspProviderFlags.UseMachineKeyStore;
                 }
+                else
+                {
+                    this.cspParams.Flags = CspProviderFlags.NoFlags;
+                }
                 this.cspParams.KeyNumber = algID;
 
                 this.rsaCsp = new RSACryptoServiceProvider(this.cspParams);

@@ -711,7 +711,7 @@ namespace Wave.TCG.ClientServices
                 return ((int)CERTIFY_GENERATE_ERROR_CODE.BAD_NONCE);
             }
 
-            CertifyAndGenerate(
+            return CertifyAndGenerate(
                    AIKUUID,
                    AIKPassword,
                    KeyPassword,
@@ -719,8 +719,6 @@ namespace Wave.TCG.ClientServices
                    storageType,
                    Nonce_Array,
                    out SKAEB64);
-
-            return (0);
         }
 
         public int CertifyAndGenerateSKAEVSC(
@@ -1169,7 +1167,8 @@ namespace Wave.TCG.ClientServices
                 {
                     try
                     {
-                        Marshal.ReleaseComObject(m_aikEnrollObj);
+                        if (Marshal.IsComObject(m_aikEnrollObj))
+                            Marshal.ReleaseComObject(m_aikEnrollObj);
                     }
                     catch(COMException e)
                     {

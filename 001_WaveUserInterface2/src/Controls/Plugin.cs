@@ -115,7 +115,6 @@ namespace Wave.UserInterface2.Controls
 			XmlDocument doc = new XmlDocument() ;
 			XmlReaderSettings settings = new XmlReaderSettings() ;
 			settings.IgnoreWhitespace = true ;
-			XmlReader reader = XmlReader.Create(pluginXml, settings) ;
 			
 			XmlSchemaSet xsd = new XmlSchemaSet() ;
 
@@ -137,7 +136,7 @@ namespace Wave.UserInterface2.Controls
 			// during doc.Load rather than being partially read.
 			settings.ValidationEventHandler += new ValidationEventHandler(ValidationHandler);
 			
-			// The reader was created before the schema was added to settings.
+			XmlReader reader = XmlReader.Create(pluginXml, settings) ;
 			doc.Load(reader);
 			XmlNamespaceManager xnm = new XmlNamespaceManager(doc.NameTable);
 			xnm.AddNamespace("esc", "http://www.vendor.example/2004/schemas/esc");
