@@ -1,8 +1,5 @@
 using System;
-using System.Collections;
 using System.Globalization;
-using System.Reflection;
-using System.Windows.Forms;
 using Wave.ESC.Common;
 using Wave.SecurityCenter;
 
@@ -20,7 +17,7 @@ namespace Example
 			{
 				case "create-vault": Console.WriteLine(vaults.CreateDocMgrVault()); break;
 				case "vault-count": Console.WriteLine(vaults.GetNumberOfDocMgrVaults()); break;
-				case "vault-list": Console.WriteLine(AnswerMessageBoxes(vaults.GetDocMgrVaultsList)); break;
+				case "vault-list": using (UserInterfaceCommands.AnswerMessageBoxes(null)) Console.WriteLine(vaults.GetDocMgrVaultsList()); break;
 				case "open-vault": Console.WriteLine(vaults.OpenDocMgrVault(arg)); break;
 				case "logon-vault": Console.WriteLine(((DataEncryptionPlugin)vaults).LogonDocMgrVault(arg)); break;
 				case "archive-vault": Console.WriteLine(vaults.ArchiveDocMgrVault(arg)); break;
@@ -36,37 +33,11 @@ namespace Example
 					Console.WriteLine("current culture " + CultureInfo.CurrentCulture.Name + ": " + new Common().IsRTLCulture());
 					break;
 				case "is-mscapi": Console.WriteLine(Common.IsMSCAPI()); break;
-				case "help-file-name": Console.WriteLine("\"" + AnswerMessageBoxes(new Common().GetHelpFileName) + "\""); break;
-				case "help-file": Console.WriteLine("\"" + AnswerMessageBoxes(() => Common.GetHelpFile(null)) + "\""); break;
+				case "help-file-name": using (UserInterfaceCommands.AnswerMessageBoxes(null)) Console.WriteLine("\"" + new Common().GetHelpFileName() + "\""); break;
+				case "help-file": using (UserInterfaceCommands.AnswerMessageBoxes(null)) Console.WriteLine("\"" + Common.GetHelpFile(null) + "\""); break;
 				default: return false;
 			}
 			return true;
-		}
-
-		/// <summary>Runs the call; a message box it shows is printed and closed, as the user would.</summary>
-		static string AnswerMessageBoxes(Func<string> call)
-		{
-			Timer timer = new Timer { Interval = 500 };
-			timer.Tick += delegate
-			{
-				Form[] boxes = new Form[Application.OpenForms.Count];
-				((ICollection)Application.OpenForms).CopyTo(boxes, 0);
-				foreach (Form box in boxes)
-				{
-					FieldInfo text = box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-					Console.WriteLine("message box \"" + box.Text + "\": " + (text != null ? text.GetValue(box) : ""));
-					box.Close();
-				}
-			};
-			timer.Start();
-			try
-			{
-				return call();
-			}
-			finally
-			{
-				timer.Dispose();
-			}
 		}
 	}
 }

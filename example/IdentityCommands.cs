@@ -43,6 +43,9 @@ namespace Example
 						Console.WriteLine("serial: " + aikCertificate.SerialNumber + ", issuer: " + aikCertificate.Issuer);
 						foreach (X509Extension extension in aikCertificate.Extensions)
 							Console.WriteLine(extension.Oid.FriendlyName + ": " + extension.Format(false));
+					}
+					if (certificate.Length > 0 && args[2].Length > 0)
+					{
 						TcgCryptoServiceProvider aik = new TcgCryptoServiceProvider();
 						aik.LoadKey(args[2], 2);
 						Console.WriteLine("AIK UUID: " + aik.UUID);
@@ -82,7 +85,7 @@ namespace Example
 			return (int)(store == "machine" ? KEY_STORAGE_TYPE.SYSTEM : KEY_STORAGE_TYPE.USER);
 		}
 
-		static byte[] Hex(string text)
+		internal static byte[] Hex(string text)
 		{
 			byte[] data = new byte[text.Length / 2];
 			for (int i = 0; i < data.Length; i++)

@@ -37,9 +37,7 @@ namespace Example
 				case "tpm-quote-loaded":
 					// owner-password name nonce(40 hex digits): by name, or LoadKey first and quote the loaded key
 					TcgPlatformAttestation attestation = new TcgPlatformAttestation();
-					byte[] nonce = new byte[args[3].Length / 2];
-					for (int i = 0; i < nonce.Length; i++)
-						nonce[i] = Convert.ToByte(args[3].Substring(2 * i, 2), 16);
+					byte[] nonce = IdentityCommands.Hex(args[3]);
 					byte[] tbqData, composite, versionInfo, quote;
 					if (args[0] == "tpm-quote")
 						quote = attestation.Quote2(args[1], args[2], nonce, out tbqData, out composite, out versionInfo);

@@ -32,7 +32,13 @@ namespace Example
 					Console.WriteLine(created == null ? "CreateNewPolicy failed" : "created " + created.Key + " = " + created.Value);
 					return true;
 				case "policy-set":
-					Policy policy = new PolicyManager().GetPolicyCollection(args[1], Type(args[2]), Scope(args[3]))[args[4]];
+					PolicyCollection existing = new PolicyManager().GetPolicyCollection(args[1], Type(args[2]), Scope(args[3]));
+					Policy policy = existing == null ? null : existing[args[4]];
+					if (policy == null)
+					{
+						Console.WriteLine("no " + args[2] + " " + args[4] + " for " + args[1]);
+						return true;
+					}
 					policy.Value = Value(args[5]);
 					Console.WriteLine(policy.Key + " = " + policy.Value + "; read back: " + new PolicyManager().GetPolicyCollection(args[1], Type(args[2]), Scope(args[3]))[args[4]].Value);
 					return true;

@@ -164,8 +164,8 @@ namespace Example
 		}
 
 		/// <summary>
-		/// Answers each message box this thread shows by pressing the named button (the accept
-		/// button when null), printing its text first. Dispose to stop.
+		/// Answers each message box this thread shows by pressing the named button (the focused
+		/// one, as Enter does, when null), printing its text first. Dispose to stop.
 		/// </summary>
 		internal static Timer AnswerMessageBoxes(string button)
 		{
@@ -180,7 +180,7 @@ namespace Example
 						continue;
 					Console.WriteLine("message box \"" + form.Text + "\": " + text.GetValue(form));
 					foreach (Control c in form.Controls)
-						if (c is Button && (button == null ? c == form.AcceptButton : c.Text == button))
+						if (c is Button && (button == null ? c == form.ActiveControl : c.Text == button))
 							((Button)c).PerformClick();
 				}
 			};

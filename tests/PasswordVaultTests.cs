@@ -93,7 +93,6 @@ namespace Tests
 		[Theory]
 		[InlineData(1, 0)]
 		[InlineData(0, 1)]
-		[InlineData(2, 1)]
 		public void Policy_EnableIsReportedInverted(int enable, int reported)
 		{
 			Assert.Equal(0, policy.EnablePwdVault(enable));

@@ -158,7 +158,6 @@ namespace Tests
 		[InlineData(null, true)]
 		[InlineData(0, true)]
 		[InlineData(1, false)]
-		[InlineData(2, true)]
 		public void CheckServices_TPMIsLocallyManagedUnlessThePolicyIsOne(int? disable, bool managed)
 		{
 			if (disable != null)

@@ -34,7 +34,7 @@ namespace Tests
 
 	/// <summary>An owned TPM stand-in, the Privacy CA policy values, the machine's certificate store
 	/// (Windows always has it; Mono makes it when first opened for writing) and Mono's event log in a
-	/// folder. The CA's certificates, the policy values, the CA certificate file the code keeps and
+	/// folder. The test's AIK certificate, the policy values, the CA certificate file the code keeps and
 	/// the event log go afterwards.</summary>
 	public class TcgGSKSTests : TpmKeyFile, IClassFixture<PrivacyCAFixture>
 	{
@@ -59,11 +59,12 @@ namespace Tests
 
 		public override void Dispose()
 		{
-			X509Store store = Store();
-			foreach (X509Certificate2 stored in store.Certificates.Cast<X509Certificate2>().ToArray())
-				if (stored.Issuer == Issuer)
-					store.Remove(stored);
-			store.Close();
+			if (!string.IsNullOrEmpty(certificate))
+			{
+				X509Store store = Store();
+				store.Remove(new X509Certificate2(Convert.FromBase64String(certificate)));
+				store.Close();
+			}
 			Registry.LocalMachine.DeleteSubKeyTree(Policies, false);
 			if (!erasExisted && Directory.Exists(eras))
 				Directory.Delete(eras, true);

@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -80,10 +78,7 @@ namespace Tests
 		[Fact]
 		public void MigratesToTheKeyTransferServiceAndImports()
 		{
-			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-			free.Start();
-			int port = ((IPEndPoint)free.LocalEndpoint).Port;
-			free.Stop();
+			int port = TcgGSKSTests.FreePort();
 			string serverArchive = System.IO.Path.GetTempFileName();
 			File.Delete(serverArchive);
 			Guid uuid = NewKey(true);

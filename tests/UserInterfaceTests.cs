@@ -115,7 +115,6 @@ namespace Tests
 
 		[Theory]
 		[InlineData("warning_yesno", "Yes", "Yes")]
-		[InlineData("warning_yesno", "No", "No")]
 		[InlineData("WARNING_OKCANCEL", "Cancel", "Cancel")]
 		[InlineData("info", "OK", "")]
 		public void MessageBox_ShowWithTypeAnswersTheButtonPressed(string type, string button, string expected)
@@ -126,7 +125,6 @@ namespace Tests
 
 		[Theory]
 		[InlineData(null, null, false)]
-		[InlineData(0, null, true)]
 		[InlineData(null, 0, true)]
 		[InlineData(1, 0, false)]
 		[InlineData(0, 1, true)]

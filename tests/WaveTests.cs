@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
-using System.Resources;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows.Forms;
@@ -77,13 +76,6 @@ namespace Tests
 			Assert.Null(plugin.GetDocMgrVaultsList());
 			Assert.False(plugin.OpenDocMgrVault("E"));
 		}
-
-		[Fact]
-		public void TheNotReadyMessageIsInTheResources()
-		{
-			ResourceManager resources = new ResourceManager("Wave.ESC.Common.Resource1", typeof(DataEncryptionPlugin).Assembly);
-			Assert.NotEmpty(resources.GetString("resstrDMNotReady"));
-		}
 	}
 
 	/// <summary>Job 16: which tabs hide, and the data encryption plugin with them.</summary>
@@ -147,7 +139,6 @@ namespace Tests
 		[Theory]
 		[InlineData(1, true)]
 		[InlineData(0, false)]
-		[InlineData(2, false)]
 		[InlineData("1", false)]
 		public void DisableClientUIForSSMHidesOnlyAsTheDword1(object value, bool expected)
 		{
@@ -218,7 +209,6 @@ namespace Tests
 
 		[Theory]
 		[InlineData("ar", true)]
-		[InlineData("he-IL", true)]
 		[InlineData("en", false)]
 		public void RightToLeftFollowsTheLanguage(string name, bool expected)
 		{

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-
 namespace Wave.ESC.Policy
 {
 	/// <summary>
@@ -49,9 +48,9 @@ namespace Wave.ESC.Policy
 		{
 			try
 			{
-				// The same policy area is read three times, so user, machine and combined settings
-				// can be consulted separately; PolicyManager has no combined scope, so that read
-				// takes the machine policies, which win over the user's.
+				// The same policy area is read three times, once per scope, so user, machine and
+				// combined settings can be consulted separately. PolicyManager has no combined
+				// scope, so the machine policies are read for it.
 				bothPolicies = manager.GetPolicyCollection("Embassy Security Center", PolicyManager.PolicyType.POLICY, PolicyManager.Scope.MACHINE);
 				userPolicies = manager.GetPolicyCollection("Embassy Security Center", PolicyManager.PolicyType.POLICY, PolicyManager.Scope.USER);
 				machinePolicies = manager.GetPolicyCollection("Embassy Security Center", PolicyManager.PolicyType.POLICY, PolicyManager.Scope.MACHINE);

@@ -3,7 +3,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 
-
 namespace Wave.TCG.ClientServices
 {
 	/// <summary>

@@ -20,6 +20,7 @@
 #include <stdint.h>
 #include <sys/stat.h>
 #include <unistd.h>
+#include <openssl/evp.h>
 #include "tpm_state.h"
 
 #define CRYPT_NEWKEYSET			0x08
@@ -130,38 +131,22 @@ static int make_container(char *dir)
 	return mkdir(dir, 0700) == 0;
 }
 
-/* The modulus a key file records (identity keys). */
-static int read_modulus(const char *file, char *modulus, size_t size)
+/* Removes the RSA provider's key pairs of a container: Mono keeps each pair as the file
+   [type][guid][number].xml in its key pair folder of the machine or of the user, the guid made
+   from the MD5 hash of the container name (the first three fields little-endian, as Guid reads
+   bytes). */
+static void forget_pairs(const char *container, int machine)
 {
-	char line[1024];
-	int found = 0;
-	FILE *f = fopen(file, "r");
-
-	if (f == NULL)
-		return 0;
-	while (!found && fgets(line, sizeof line, f) != NULL)
-		if (strncmp(line, "modulus=", 8) == 0) {
-			line[strcspn(line, "\n")] = '\0';
-			snprintf(modulus, size, "%s", line + 8);
-			found = 1;
-		}
-	fclose(f);
-	return found;
-}
-
-/* Removes the RSA provider's key pair of a key whose file records its modulus: Mono keeps each
-   pair as an XML file in its key pair folder of the machine or of the user. */
-static void forget_pair(const char *file, int machine)
-{
-	char modulus[1024], folder[4096], pair[4400], text[8192];
+	unsigned char md5[16];
+	char folder[4096], guid[48], pair[4400];
 	const char *config = getenv("XDG_CONFIG_HOME");
 	struct dirent *entry;
-	size_t n;
-	FILE *f;
 	DIR *d;
 
-	if (!read_modulus(file, modulus, sizeof modulus))
-		return;
+	EVP_Digest(container, strlen(container), md5, NULL, EVP_md5(), NULL);
+	snprintf(guid, sizeof guid, "[%02x%02x%02x%02x-%02x%02x-%02x%02x-%02x%02x-%02x%02x%02x%02x%02x%02x]",
+		md5[3], md5[2], md5[1], md5[0], md5[5], md5[4], md5[7], md5[6],
+		md5[8], md5[9], md5[10], md5[11], md5[12], md5[13], md5[14], md5[15]);
 	if (machine)
 		snprintf(folder, sizeof folder, "/usr/share/.mono/keypairs");
 	else if (config != NULL && *config != '\0')
@@ -170,16 +155,11 @@ static void forget_pair(const char *file, int machine)
 		snprintf(folder, sizeof folder, "%s/.config/.mono/keypairs", getenv("HOME") ? getenv("HOME") : "");
 	if ((d = opendir(folder)) == NULL)
 		return;
-	while ((entry = readdir(d)) != NULL) {
-		snprintf(pair, sizeof pair, "%s/%s", folder, entry->d_name);
-		if (entry->d_name[0] == '.' || (f = fopen(pair, "r")) == NULL)
-			continue;
-		n = fread(text, 1, sizeof text - 1, f);
-		fclose(f);
-		text[n] = '\0';
-		if (strstr(text, modulus) != NULL)
+	while ((entry = readdir(d)) != NULL)
+		if (strstr(entry->d_name, guid) != NULL) {
+			snprintf(pair, sizeof pair, "%s/%s", folder, entry->d_name);
 			unlink(pair);
-	}
+		}
 	closedir(d);
 }
 
@@ -194,10 +174,10 @@ static int delete_container(const char *dir, int machine)
 	while ((entry = readdir(d)) != NULL)
 		if (entry->d_name[0] != '.') {
 			snprintf(file, sizeof file, "%s/%s", dir, entry->d_name);
-			forget_pair(file, machine);
 			unlink(file);
 		}
 	closedir(d);
+	forget_pairs(strrchr(dir, '/') + 1, machine);
 	return rmdir(dir) == 0;
 }
 
