@@ -148,6 +148,25 @@ static int each_key(unsigned int flags, int (*found)(CERT *, const char *, int, 
 	return 0;
 }
 
+/* The modulus a key file records (identity keys). */
+static int read_modulus(const char *file, char *modulus, size_t size)
+{
+	char line[1024];
+	int found = 0;
+	FILE *f = fopen(file, "r");
+
+	if (f == NULL)
+		return 0;
+	while (!found && fgets(line, sizeof line, f) != NULL)
+		if (strncmp(line, "modulus=", 8) == 0) {
+			line[strcspn(line, "\n")] = '\0';
+			snprintf(modulus, size, "%s", line + 8);
+			found = 1;
+		}
+	fclose(f);
+	return found;
+}
+
 /* Links the certificate to key n when the key has its modulus. */
 static int link_key(CERT *c, const char *dir, int machine, unsigned int n)
 {
