@@ -43,12 +43,13 @@ namespace Example
 						Console.WriteLine("serial: " + aikCertificate.SerialNumber + ", issuer: " + aikCertificate.Issuer);
 						foreach (X509Extension extension in aikCertificate.Extensions)
 							Console.WriteLine(extension.Oid.FriendlyName + ": " + extension.Format(false));
-					}
-					if (certificate.Length > 0 && args[2].Length > 0)
-					{
-						TcgCryptoServiceProvider aik = new TcgCryptoServiceProvider();
-						aik.LoadKey(args[2], 2);
-						Console.WriteLine("AIK UUID: " + aik.UUID);
+						// an empty name is made into aik_<guid>, which the certificate does not tell
+						if (args[2].Length > 0)
+						{
+							TcgCryptoServiceProvider aik = new TcgCryptoServiceProvider();
+							aik.LoadKey(args[2], 2);
+							Console.WriteLine("AIK UUID: " + aik.UUID);
+						}
 					}
 					return true;
 				case "gsks-delete-aik":

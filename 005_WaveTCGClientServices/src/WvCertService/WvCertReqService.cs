@@ -506,25 +506,8 @@ public class WvCertReqService : System.Web.Services.Protocols.SoapHttpClientProt
   [System.ComponentModel.DesignerCategoryAttribute("code")]
   public class RequestCCACertificateCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
     
-    private object[] results;
-    
     internal RequestCCACertificateCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
             base(exception, cancelled, userState) {
-      this.results = results;
-    }
-    
-    public int Result {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((int)(this.results[0]));
-      }
-    }
-    
-    public byte[] CCACertificate {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((byte[])(this.results[1]));
-      }
     }
   }
   
@@ -536,25 +519,8 @@ public class WvCertReqService : System.Web.Services.Protocols.SoapHttpClientProt
   [System.ComponentModel.DesignerCategoryAttribute("code")]
   public class RequestACACertificateCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
     
-    private object[] results;
-    
     internal RequestACACertificateCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
             base(exception, cancelled, userState) {
-      this.results = results;
-    }
-    
-    public int Result {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((int)(this.results[0]));
-      }
-    }
-    
-    public byte[] ACACertificate {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((byte[])(this.results[1]));
-      }
     }
   }
   
@@ -566,46 +532,8 @@ public class WvCertReqService : System.Web.Services.Protocols.SoapHttpClientProt
   [System.ComponentModel.DesignerCategoryAttribute("code")]
   public class SubmitCCACertRequestCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
     
-    private object[] results;
-    
     internal SubmitCCACertRequestCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
             base(exception, cancelled, userState) {
-      this.results = results;
-    }
-    
-    public int Result {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((int)(this.results[0]));
-      }
-    }
-    
-    public string Base64Certificate {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((string)(this.results[1]));
-      }
-    }
-    
-    public string DispMessage {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((string)(this.results[2]));
-      }
-    }
-    
-    public int DispID {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((int)(this.results[3]));
-      }
-    }
-    
-    public int RequestID {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((int)(this.results[4]));
-      }
     }
   }
   
@@ -617,39 +545,8 @@ public class WvCertReqService : System.Web.Services.Protocols.SoapHttpClientProt
   [System.ComponentModel.DesignerCategoryAttribute("code")]
   public class GetPendingCCARequestCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
     
-    private object[] results;
-    
     internal GetPendingCCARequestCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
             base(exception, cancelled, userState) {
-      this.results = results;
-    }
-    
-    public int Result {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((int)(this.results[0]));
-      }
-    }
-    
-    public string Base64Certificate {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((string)(this.results[1]));
-      }
-    }
-    
-    public string DispMsg {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((string)(this.results[2]));
-      }
-    }
-    
-    public int DispID {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((int)(this.results[3]));
-      }
     }
   }
   
@@ -661,25 +558,8 @@ public class WvCertReqService : System.Web.Services.Protocols.SoapHttpClientProt
   [System.ComponentModel.DesignerCategoryAttribute("code")]
   public class SubmitACACertRequestCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
     
-    private object[] results;
-    
     internal SubmitACACertRequestCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
             base(exception, cancelled, userState) {
-      this.results = results;
-    }
-    
-    public int Result {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((int)(this.results[0]));
-      }
-    }
-    
-    public string Base64Certificate {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((string)(this.results[1]));
-      }
     }
   }
   
@@ -691,25 +571,8 @@ public class WvCertReqService : System.Web.Services.Protocols.SoapHttpClientProt
   [System.ComponentModel.DesignerCategoryAttribute("code")]
   public class RequestERASServerCertificateCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
     
-    private object[] results;
-    
     internal RequestERASServerCertificateCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
             base(exception, cancelled, userState) {
-      this.results = results;
-    }
-    
-    public int Result {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((int)(this.results[0]));
-      }
-    }
-    
-    public string Base64Certificate {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((string)(this.results[1]));
-      }
     }
   }
   
@@ -721,25 +584,8 @@ public class WvCertReqService : System.Web.Services.Protocols.SoapHttpClientProt
   [System.ComponentModel.DesignerCategoryAttribute("code")]
   public class RequestQuoteNonceCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
     
-    private object[] results;
-    
     internal RequestQuoteNonceCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
             base(exception, cancelled, userState) {
-      this.results = results;
-    }
-    
-    public int Result {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((int)(this.results[0]));
-      }
-    }
-    
-    public string Base64EncodedNonce {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((string)(this.results[1]));
-      }
     }
   }
   
@@ -751,25 +597,8 @@ public class WvCertReqService : System.Web.Services.Protocols.SoapHttpClientProt
   [System.ComponentModel.DesignerCategoryAttribute("code")]
   public class SubmitPKIIdentityCertRequestCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
     
-    private object[] results;
-    
     internal SubmitPKIIdentityCertRequestCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
             base(exception, cancelled, userState) {
-      this.results = results;
-    }
-    
-    public int Result {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((int)(this.results[0]));
-      }
-    }
-    
-    public string Base64Certificate {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((string)(this.results[1]));
-      }
     }
   }
   
@@ -781,25 +610,8 @@ public class WvCertReqService : System.Web.Services.Protocols.SoapHttpClientProt
   [System.ComponentModel.DesignerCategoryAttribute("code")]
   public class SubmitPKICertifiedCertRequestCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
     
-    private object[] results;
-    
     internal SubmitPKICertifiedCertRequestCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
             base(exception, cancelled, userState) {
-      this.results = results;
-    }
-    
-    public int Result {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((int)(this.results[0]));
-      }
-    }
-    
-    public string Base64Certificate {
-      get {
-        this.RaiseExceptionIfNecessary();
-        return ((string)(this.results[1]));
-      }
     }
   }
 }
