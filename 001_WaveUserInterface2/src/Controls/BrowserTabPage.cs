@@ -191,7 +191,7 @@ namespace Wave.UserInterface2.Controls
 			}
 		}
 
-		[DefaultValue( true )]
+		[DefaultValue( false )]
 		public bool Selected
 		{
 			get { return _selected; }
@@ -217,7 +217,7 @@ namespace Wave.UserInterface2.Controls
 			set { _startFocus = value; }
 		}
 
-		[DefaultValue( true )]
+		[DefaultValue( false )]
 		public bool SelectedBefore
 		{
 			get { return _selectedBefore; }

@@ -136,8 +136,10 @@ namespace Wave.UserInterface2.Controls
 			// during doc.Load rather than being partially read.
 			settings.ValidationEventHandler += new ValidationEventHandler(ValidationHandler);
 			
-			XmlReader reader = XmlReader.Create(pluginXml, settings) ;
-			doc.Load(reader);
+			using(XmlReader reader = XmlReader.Create(pluginXml, settings))
+			{
+				doc.Load(reader);
+			}
 			XmlNamespaceManager xnm = new XmlNamespaceManager(doc.NameTable);
 			xnm.AddNamespace("esc", "http://www.vendor.example/2004/schemas/esc");
 

@@ -147,6 +147,7 @@ public class Common:IEmbassySecurityCenterCommon
                 // running it as a program.
                 P.StartInfo.UseShellExecute = true;
                 P.Start();
+                P.Dispose();
             }
             return sFileName;
         }

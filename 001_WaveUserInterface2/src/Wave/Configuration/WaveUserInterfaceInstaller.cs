@@ -25,6 +25,7 @@ namespace Wave.Configuration
         public override void Uninstall(System.Collections.IDictionary savedState)
         {
             base.Uninstall(savedState);
+            new System.Runtime.InteropServices.RegistrationServices().UnregisterAssembly(this.GetType().Assembly);
         }
     }
 }

@@ -475,6 +475,7 @@ namespace Wave.ESC.Common
                         int nDisableClientUI = (int)objValue;
                         bHide = (nDisableClientUI == 1 ? true : false);
                     }
+                    regkey.Close();
                 }
             }
             catch (Exception ex)
