@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using PBMCredentialManager;
 using Wave.ESC.Policy;
@@ -54,6 +56,14 @@ namespace Tests
 		}
 
 		[Fact]
+		public void PolicyManager_MissingApplicationKeyGivesNull()
+		{
+			PolicyManager manager = new PolicyManager();
+			manager.CreateNewPolicy("Other", "Level", 3, PolicyManager.Scope.USER, PolicyManager.TypeCode.INTEGER, PolicyManager.PolicyType.PREFERENCE);
+			Assert.Null(manager.GetPolicyCollection("App", PolicyManager.PolicyType.PREFERENCE, PolicyManager.Scope.USER));
+		}
+
+		[Fact]
 		public void Policy_ValueOnReadOnlyKeyBecomesNullAndLeavesRegistry()
 		{
 			Set(MachinePreference, "Level", 3);
@@ -69,6 +79,7 @@ namespace Tests
 		[InlineData(MachinePreference, "PWD | BIO", 1, 1, 8, 1)]
 		[InlineData(MachinePreference, "PKI & BIO", 1, 12, 0, 1)]
 		[InlineData(MachinePreference, "PKI | BIO", 1, 4, 8, 1)]
+		[InlineData(MachinePreference, "PKI | PWD", 1, 4, 1, 1)]
 		[InlineData(MachinePreference, "SSO", 0, 1, 0, 1)]
 		[InlineData(null, null, 0, 1, 0, 1)]
 		public void UserPolicy_ReadsLogonPolicyFromPolicyElsePreference(string key, string value, int enabled, int required, int optional, int modifiable)
@@ -113,6 +124,16 @@ namespace Tests
 			Assert.Equal("PWD & BIO", Get(MachinePreference, "LogonPolicy"));
 		}
 
+		[Fact]
+		public void UserPolicy_SetRequiredCredsStoresPasswordWithPKIAndRefusesUnlistedMasks()
+		{
+			Set(MachinePreference, "LogonPolicy", "PWD");
+			Assert.Equal(0, new UserPolicy().setRequiredCreds(5));
+			Assert.Equal("PWD & PKI", Get(MachinePreference, "LogonPolicy"));
+			Assert.Equal(-1, new UserPolicy().setRequiredCreds(0));
+			Assert.Equal("PWD & PKI", Get(MachinePreference, "LogonPolicy"));
+		}
+
 		[Theory]
 		[InlineData(null, null, 0, 1)]
 		[InlineData(null, 1, 1, 1)]
@@ -146,9 +167,15 @@ namespace Tests
 			Set(CAutoLogonPolicyClass.SSO_POLICY_KEY, "SSO Enabled", sso);
 			Set(WinLogon, "DisableCAD", 0);
 			Set(CADCache, "DisableCAD", 7);
-			using (MessageBoxes.Answer("OK"))
+			// A dialog would stop an unattended caller: any that opens is counted and closed.
+			int dialogs = 0;
+			using (Timer timer = new Timer())
+			{
+				timer.Tick += delegate { foreach (Form form in new ArrayList(Application.OpenForms)) { dialogs++; form.Close(); } };
+				timer.Start();
 				new UserPolicy().EnsureProperCAD();
-			Assert.Equal(new object[] { disableCAD, cached }, new[] { Get(WinLogon, "DisableCAD"), Get(CADCache, "DisableCAD") });
+			}
+			Assert.Equal(new object[] { 0, disableCAD, cached }, new[] { dialogs, Get(WinLogon, "DisableCAD"), Get(CADCache, "DisableCAD") });
 
 			new UserPolicy().RestoreCAD();
 			Assert.Equal(restored, Get(WinLogon, "DisableCAD"));

@@ -64,6 +64,7 @@ namespace Wave.ESC.Policy
                     // Only exactly 1 disables local management; any other number, including 0,
                     // allows it.
                     retVal = (manageTPM == 1 ? false : true);
+                    subKey.Close();
                 }
             }
             catch (Exception e)

@@ -102,8 +102,12 @@ namespace Wave.ESC.Policy
 				  {
 					  _Value = value;
 					  // Fails when the key was opened read-only, so a Policy with IsModifiable
-					  // false ends up with a null Value after any assignment.
-					  _regKey.SetValue(_Key , _Value);
+					  // false ends up with a null Value after any assignment. A 64-bit integer is
+					  // written as a QWord; without the kind it would be stored as a string.
+					  if(_Value is long)
+						  _regKey.SetValue(_Key , _Value , RegistryValueKind.QWord);
+					  else
+						  _regKey.SetValue(_Key , _Value);
 				  }
 				  catch
 				  {

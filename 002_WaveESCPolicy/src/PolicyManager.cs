@@ -148,9 +148,10 @@ namespace Wave.ESC.Policy
 			}
 			catch
 			{
-				// Only clears the local parameter; the caller's collection keeps whatever entries
-				// were added before the failure.
+				// Clearing the parameter alone would leave the caller an empty or partial
+				// collection; rethrown, the caller's catch returns null.
 				pc = null;
+				throw;
 			}
 		}
 
@@ -197,6 +198,8 @@ namespace Wave.ESC.Policy
 			}
 			catch(Exception e)
 			{
+				if(regKey != null)
+					regKey.Close();
 				retVal = null;
 			}
 			return retVal;

@@ -78,9 +78,16 @@ namespace Wave.ESC.Policy
                     m_requiredCreds = 0;
                     m_optionalCreds = 0;
 
-                    // PWD anywhere in the string counts as required, even after a "|".
-                    if (strVal.IndexOf("PWD") >= 0)
+                    // PWD is read as PKI and BIO are below, so "PKI | PWD" makes it optional.
+                    if (strVal.IndexOf("PWD") == 0)
                         m_requiredCreds |= CRED_PASSWORD;
+                    else if (strVal.IndexOf("PWD") > 0)
+                    {
+                        if (strVal.IndexOf("|") >= 0)
+                            m_optionalCreds |= CRED_PASSWORD;
+                        else
+                            m_requiredCreds |= CRED_PASSWORD;
+                    }
 
                     // A token at the start is required; later it is optional only if the string
                     // contains "|" anywhere, e.g. "PWD | PKI" makes PKI optional while "PWD & PKI"
@@ -131,8 +138,15 @@ namespace Wave.ESC.Policy
                             m_requiredCreds = 0;
                             m_optionalCreds = 0;
 
-                            if (strVal.IndexOf("PWD") >= 0)
+                            if (strVal.IndexOf("PWD") == 0)
                                 m_requiredCreds |= CRED_PASSWORD;
+                            else if (strVal.IndexOf("PWD") > 0)
+                            {
+                                if (strVal.IndexOf("|") >= 0)
+                                    m_optionalCreds |= CRED_PASSWORD;
+                                else
+                                    m_requiredCreds |= CRED_PASSWORD;
+                            }
 
                             if (strVal.IndexOf("PKI") == 0)
                                 m_requiredCreds |= CRED_TPM_PKI;
@@ -213,8 +227,8 @@ namespace Wave.ESC.Policy
         }
 
         /// <summary>
-        /// Maps a credential mask to a LogonPolicy string; masks not listed leave an empty string,
-        /// which is still written.
+        /// Maps a credential mask to a LogonPolicy string as setCreds composes it; masks not listed,
+        /// or a preference that cannot be modified, are refused with -1 and nothing is written.
         /// </summary>
         public int setRequiredCreds(int creds)
         {
@@ -226,11 +240,18 @@ namespace Wave.ESC.Policy
                 // Throws when no preferences were loaded or LogonPolicy is absent, giving -1.
                 Policy p = this.machinePreferences["LogonPolicy"];
                 bool modifiable = p.IsModifiable;
+                if (!modifiable)
+                    return -1;
 
                 switch (creds)
                 {
                     case (1):
                         temp = "PWD";
+                        break;
+                    case (3):
+                    case (5):
+                    case (7):
+                        temp = "PWD & PKI";
                         break;
                     case (2):
                         temp = "PKI";
@@ -250,6 +271,8 @@ namespace Wave.ESC.Policy
                     case (9):
                         temp = "PWD & BIO";
                         break;
+                    default:
+                        return -1;
                 }
 
                 // The setter swallows write errors, so 0 is returned even when the registry was
@@ -432,6 +455,10 @@ namespace Wave.ESC.Policy
                         temp += "BIO";
                 }
                 p.Value = temp;
+                // The setter does not throw; a failed write leaves Value null, and all state stays
+                // as it was.
+                if (p.Value == null)
+                    return;
                 m_requiredCreds = required;
                 m_optionalCreds = optional;
             }
@@ -439,8 +466,6 @@ namespace Wave.ESC.Policy
             {
                 return;
             }
-            // Reached also when the write failed inside the Value setter, since that setter does
-            // not throw.
             m_LogonEnabled = 1;
 
         }
@@ -488,18 +513,19 @@ namespace Wave.ESC.Policy
             }
             catch
             {
-                MessageBox.Show("EnsureProperCAD exception");
+                _PrintError("EnsureProperCAD".ToCharArray(), 0, "Exception".ToCharArray());
                 return;
             }
             if (enabled == true && retVal != false)
             {
-                MessageBox.Show("EnsureProperCAD Found enabled in policy");
+                _Print("EnsureProperCAD".ToCharArray(), "Found enabled in policy".ToCharArray());
+                RegistryKey subKey = null;
                 try
                 {
 
                     RegistryKey lmKey = Registry.LocalMachine;
 
-                    RegistryKey subKey = lmKey.OpenSubKey(sDisableCADPath, true);
+                    subKey = lmKey.OpenSubKey(sDisableCADPath, true);
                     if (subKey != null)
                     {
                         _Print("EnsureProperCAD".ToCharArray(), "Found disabled in registry".ToCharArray());
@@ -525,11 +551,13 @@ namespace Wave.ESC.Policy
                 }
                 catch
                 {
+                    if (subKey != null)
+                        subKey.Close();
                     _PrintError("EnsureProperCAD".ToCharArray(), 0, "Exception".ToCharArray());
                 }
             }
             else
-                MessageBox.Show("EnsureProperCAD did not find enabled in policy");
+                _Print("EnsureProperCAD".ToCharArray(), "did not find enabled in policy".ToCharArray());
             _PrintExit("EnsureProperCAD".ToCharArray(), "x".ToCharArray());
 
         }
@@ -541,10 +569,11 @@ namespace Wave.ESC.Policy
         public void RestoreCAD()
         {
             _PrintEnter("RestoreCAD".ToCharArray(), "x".ToCharArray());
+            RegistryKey subKey = null;
             try
             {
                 RegistryKey lmKey = Registry.LocalMachine;
-                RegistryKey subKey = lmKey.OpenSubKey(sCADCache, false);
+                subKey = lmKey.OpenSubKey(sCADCache, false);
                 if (subKey != null)
                 {
 
@@ -562,6 +591,8 @@ namespace Wave.ESC.Policy
             }
             catch
             {
+                if (subKey != null)
+                    subKey.Close();
                 _PrintError("RestoreCAD".ToCharArray(), 0, "Exception".ToCharArray());
             }
             _PrintExit("RestoreCAD".ToCharArray(), "x".ToCharArray());
@@ -707,13 +738,15 @@ namespace Wave.ESC.Policy
                     {
                         Wave.ESC.Policy.PolicyManager pm = new PolicyManager();
                         // CreateNewPolicy overwrites any existing value, so this also serves as
-                        // the update path.
-                        pm.CreateNewPolicy(sAM, sSecureLoginName, nSet, PolicyManager.Scope.MACHINE, PolicyManager.TypeCode.INTEGER, PolicyManager.PolicyType.PREFERENCE);
+                        // the update path; it returns null when it fails.
+                        if (pm.CreateNewPolicy(sAM, sSecureLoginName, nSet, PolicyManager.Scope.MACHINE, PolicyManager.TypeCode.INTEGER, PolicyManager.PolicyType.PREFERENCE) == null)
+                            throw new Exception();
                         _Print("Policy created".ToCharArray(), "x".ToCharArray());
                     }
                     catch (Exception e)
                     {
                         _Print("Exception creating preference".ToCharArray(), "x".ToCharArray());
+                        ret = 1;
                     }
                 }
             }
@@ -724,7 +757,8 @@ namespace Wave.ESC.Policy
                 try
                 {
                     Wave.ESC.Policy.PolicyManager pm = new PolicyManager();
-                    pm.CreateNewPolicy(sAM, sSecureLoginName, nSet, PolicyManager.Scope.MACHINE, PolicyManager.TypeCode.INTEGER, PolicyManager.PolicyType.PREFERENCE);
+                    if (pm.CreateNewPolicy(sAM, sSecureLoginName, nSet, PolicyManager.Scope.MACHINE, PolicyManager.TypeCode.INTEGER, PolicyManager.PolicyType.PREFERENCE) == null)
+                        throw new Exception();
                     ret = 0;
                 }
                 catch (Exception ex)
