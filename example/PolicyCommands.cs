@@ -72,8 +72,7 @@ namespace Example
 						using (RegistryKey key = Registry.LocalMachine.CreateSubKey(WinLogon))
 							key.SetValue("DisableCAD", int.Parse(args[2]));
 					Registry.LocalMachine.CreateSubKey(CADCache).Close();
-					using (UserInterfaceCommands.AnswerMessageBoxes(null))
-						new UserPolicy().EnsureProperCAD();
+					new UserPolicy().EnsureProperCAD();
 					PrintCAD();
 					return true;
 				case "cad-restore":

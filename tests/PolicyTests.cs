@@ -130,7 +130,7 @@ namespace Tests
 			Set(MachinePreference, "LogonPolicy", "PWD");
 			Assert.Equal(0, new UserPolicy().setRequiredCreds(5));
 			Assert.Equal("PWD & PKI", Get(MachinePreference, "LogonPolicy"));
-			Assert.Equal(-1, new UserPolicy().setRequiredCreds(0));
+			Assert.Equal(-1, new UserPolicy().setRequiredCreds(11));
 			Assert.Equal("PWD & PKI", Get(MachinePreference, "LogonPolicy"));
 		}
 

@@ -227,8 +227,9 @@ namespace Wave.ESC.Policy
         }
 
         /// <summary>
-        /// Maps a credential mask to a LogonPolicy string as setCreds composes it; masks not listed,
-        /// or a preference that cannot be modified, are refused with -1 and nothing is written.
+        /// Maps a credential mask to a LogonPolicy string as setCreds composes it, 0 to an empty
+        /// string; masks not listed, or a preference that cannot be modified, are refused with -1
+        /// and nothing is written.
         /// </summary>
         public int setRequiredCreds(int creds)
         {
@@ -270,6 +271,8 @@ namespace Wave.ESC.Policy
                         break;
                     case (9):
                         temp = "PWD & BIO";
+                        break;
+                    case (0):
                         break;
                     default:
                         return -1;
