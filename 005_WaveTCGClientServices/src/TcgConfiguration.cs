@@ -66,9 +66,9 @@ namespace Wave.TCG.ClientServices
 			}
 			catch ( Exception ex )
 			{
-				// A failure here is only logged. xCfgFile then stays null, so the getters throw
-				// NullReferenceException and the setters do nothing.
+				// A failure here is logged and passed on to the caller.
 				TCGLog.WriteLogEntry( TCGLogLevel.LOG_ERROR, "Cannot open configuration file: " + ex.ToString(), 0 ) ;
+				throw ;
 			}
 		}
 

@@ -45,6 +45,7 @@ namespace Wave.TCG.ClientServices
         private const string WAVE_STRONG_KSP_NAME = "Wave TCG-Enabled Strong Authentication KSP";	
 
         private const string AIK_LABEL_OID = "2.23.133.2.15";
+        private const string SUBJECT_ALT_NAME_OID = "2.5.29.17";
 
         private const int CRYPT_KEY_MACHINE = 0x00000020;
         private const int CRYPT_KEY_USER = 0x00000000;
@@ -383,6 +384,7 @@ namespace Wave.TCG.ClientServices
             {
                 String lastError = crypt32API.GetWin32ErrorCode(Marshal.GetLastWin32Error());
                 TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgGSKS::DeleteAIK - " + lastError);
+                return (int)BASIC_ERROR_CODE.FAILED;
             }
 
             return (int)0;
@@ -429,9 +431,8 @@ namespace Wave.TCG.ClientServices
             }
 
             byte[] Nonce_Array;
-            // Nonce must be non-null, because GetType is called on it. Only a byte[] passes the
-            // cast.
-            if (Nonce.GetType().IsArray)
+            // Only a byte[] is taken; any other nonce, null included, is BAD_NONCE.
+            if (Nonce is byte[])
             {
                 Nonce_Array = (byte[])Nonce;
             }
@@ -602,6 +603,7 @@ namespace Wave.TCG.ClientServices
             catch(Exception e)
             {
                 TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgGSKS.CertifyAndGenerateSKAECAPI -> Exception caught calling TcgGSKS.CertifyAndGenerate " + e.Message);                
+                retVal = (int)BASIC_ERROR_CODE.FAILED;
             }
             return retVal;
         }
@@ -702,7 +704,7 @@ namespace Wave.TCG.ClientServices
             }
 
             byte[] Nonce_Array;
-            if (Nonce.GetType().IsArray)
+            if (Nonce is byte[])
             {
                 Nonce_Array = (byte[])Nonce;
             }
@@ -979,6 +981,7 @@ namespace Wave.TCG.ClientServices
                 // candidate, and the method returns AIK_INVALID.
                 tcgcsp = new RSACryptoServiceProvider(cspParams);
                 aikPubKey = tcgcsp.ExportCspBlob(false); // export public key
+                tcgcsp.Clear();
             }
             catch (CryptographicException e)
             {
@@ -1010,7 +1013,7 @@ namespace Wave.TCG.ClientServices
                     while (enumerator.MoveNext())
                     {
                         X509Extension extension = (X509Extension)enumerator.Current;
-                        if (extension.Oid.FriendlyName == "Subject Alternative Name")
+                        if (extension.Oid.Value == SUBJECT_ALT_NAME_OID)
                         {
                             String altValue = extension.Format(false);
                             // This is a text search in the formatted extension, not a parsed
@@ -1146,13 +1149,14 @@ namespace Wave.TCG.ClientServices
             catch (COMException e)
             {
                 TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TCGGSKS.CertifyAndGenerate - Failed to Generate the SKAE: " + e.Message, e.ErrorCode);
+                return (int)CERTIFY_GENERATE_ERROR_CODE.GENERATE_SKAE_FAIL;
             }
             catch (Exception e)
             {
                 TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TCGGSKS.CertifyAndGenerate - Failed to Generate the SKAE: " + e.Message);
+                return (int)CERTIFY_GENERATE_ERROR_CODE.GENERATE_SKAE_FAIL;
             }
-            // This is also reached after an exception in GenerateSKAE. SKAEB64 is then still
-            // empty, so a 0 return alone does not mean evidence was produced.
+            // Reached only when GenerateSKAE gave the SKAE, so SKAEB64 holds it.
             return (0);
         }
 
@@ -1320,7 +1324,7 @@ namespace Wave.TCG.ClientServices
             Guid GuidKey = new Guid(KeyDataBuffer);
 
             KeyUUID = GuidKey.ToString();
-            KeyUUID.ToUpper();
+            KeyUUID = KeyUUID.ToUpper();
 
             // cleanup
             didOpen = crypt32API.CryptDestroyKey(hKey);
