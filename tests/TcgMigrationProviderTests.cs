@@ -3,6 +3,7 @@ using System.Collections;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Windows.Forms;
 using KeyTransferService;
 using Wave.TCG.ClientServices;
@@ -104,6 +105,83 @@ namespace Tests
 			{
 				File.Delete(serverArchive);
 			}
+		}
+
+		readonly string serverArchive = System.IO.Path.GetTempFileName() + ".ktm";
+
+		/// <summary>Starts the key transfer service stand-in on a free port with serverArchive and
+		/// points KtmUrl at it.</summary>
+		KeyTransferServer Service()
+		{
+			int port = TcgGSKSTests.FreePort();
+			KtmUrl("http://127.0.0.1:" + port + "/ETSKTMService.asmx");
+			return new KeyTransferServer(port, serverArchive, "alice", "secret");
+		}
+
+		public override void Dispose()
+		{
+			File.Delete(serverArchive);
+			base.Dispose();
+		}
+
+		[Fact]
+		public void MigratesOnlyToTheNamedAuthority()
+		{
+			NewKey(true);
+			using (Service())
+			using (AnswerCredentials("alice", "secret"))
+			{
+				TcgMigrationProvider provider = new TcgMigrationProvider();
+				provider.MigrationAuthorityCN = "Another Service";
+				Assert.Equal("TM_SECURITY_ERROR", Assert.Throws<COMException>(() => provider.Migrate(Name, 2)).Message);
+				provider.MigrationAuthorityCN = "Key Transfer Service";
+				provider.Migrate(Name, 2);
+			}
+		}
+
+		[Fact]
+		public void MigratesToAServiceWithA1024BitKey()
+		{
+			Guid uuid = NewKey(true);
+			File.WriteAllText(serverArchive, "<KeyArchive>" + new RSACryptoServiceProvider(1024).ToXmlString(true) + "</KeyArchive>");
+			using (Service())
+			using (AnswerCredentials("alice", "secret"))
+			{
+				new TcgMigrationProvider().Migrate(Name, 2);
+				DeleteKey();
+				new TcgMigrationProvider().Import(Name, 2);
+			}
+			Assert.Equal(uuid, LoadedUuid());
+		}
+
+		[Fact]
+		public void ImportFromTheServiceReportsAKeyThatExists()
+		{
+			NewKey(true);
+			using (Service())
+			using (AnswerCredentials("alice", "secret"))
+			{
+				new TcgMigrationProvider().Migrate(Name, 2);
+				DeleteKey();
+				NewKey(true);
+				Assert.Equal(-10052, Assert.Throws<COMException>(() => new TcgMigrationProvider().Import(Name, 2)).ErrorCode);
+			}
+		}
+
+		[Fact]
+		public void ImportByNameFromTheServiceReportsAWrongPassword()
+		{
+			using (Service())
+			using (AnswerCredentials("alice", "wrong"))
+				Assert.Equal(-10054, Assert.Throws<COMException>(() => new TcgMigrationProvider().Import(Name)).ErrorCode);
+		}
+
+		[Fact]
+		public void TakesAnHttpsUrlForTheService()
+		{
+			KtmUrl("https://127.0.0.1:" + TcgGSKSTests.FreePort() + "/ETSKTMService.asmx");
+			using (AnswerCredentials(null, null))
+				Assert.Equal(-10055, Assert.Throws<COMException>(() => new TcgMigrationProvider().Import(Name, 2)).ErrorCode);
 		}
 
 		/// <summary>Fills the credentials dialog and presses OK, or Cancel when user is null.</summary>

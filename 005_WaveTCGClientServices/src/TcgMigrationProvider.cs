@@ -76,7 +76,7 @@ namespace Wave.TCG.ClientServices
                 migrationPath = tcgCfg.KtmUrl;
             }
 
-            if (migrationPath.ToLower().TrimStart().StartsWith("http:"))
+            if (migrationPath.ToLower().TrimStart().StartsWith("http"))
             {
                 //Use Network
                 localArchive = false;
@@ -197,6 +197,8 @@ namespace Wave.TCG.ClientServices
                         byte[] rawcert;
                         rawcert = ktmservice.GetServerCertificate();
                         cert = new X509Certificate2(rawcert);
+                        if (!String.IsNullOrEmpty(migrationAuthorityCN) && String.Compare(cert.GetNameInfo(X509NameType.SimpleName, false), migrationAuthorityCN, true) != 0)
+                            throw new COMException("TM_SECURITY_ERROR", TM_SECURITY_ERROR);
 
                         try
                         {
@@ -252,7 +254,7 @@ namespace Wave.TCG.ClientServices
 
                         int keylen = cert.PublicKey.Key.KeySize / 8;
 
-                        string data = pubKeyStr.Substring(18, (keylen * 2));
+                        string data = ToHexString(((System.Security.Cryptography.RSA)cert.PublicKey.Key).ExportParameters(false).Modulus);
 
                         byte[] pubKeyArray = new byte[keylen];
                         int upperNibble;
@@ -488,7 +490,7 @@ namespace Wave.TCG.ClientServices
             int pos = found + sCode.Length;
             string code = message.Substring(pos);
 
-            int end = code.IndexOf(' ', 0, code.Length);
+            int end = code.IndexOfAny(new char[] { ' ', '\r', '\n' });
             if (end == -1)
             {
                 end = code.IndexOf('\n', 0, code.Length);
@@ -553,8 +555,9 @@ namespace Wave.TCG.ClientServices
                         Import(keyName, 1);
                         noKeyFound = true;
                     }
-                    catch
+                    catch (COMException e)
                     {
+                        if (e.ErrorCode != -10050) throw;
                     }
 
                     try
@@ -562,8 +565,9 @@ namespace Wave.TCG.ClientServices
                         Import(keyName, 2);
                         noKeyFound = true;
                     }
-                    catch
+                    catch (COMException e)
                     {
+                        if (e.ErrorCode != -10050) throw;
                     }
                 }
                 else
@@ -1067,6 +1071,10 @@ namespace Wave.TCG.ClientServices
                                         break;
                                     }
                                 }
+                                catch (COMException)
+                                {
+                                    throw;
+                                }
                                 catch
                                 {
                                     throw new COMException("E_UNSPECIFIED", -10054);
@@ -1095,6 +1103,7 @@ namespace Wave.TCG.ClientServices
                     }
                     catch
                     {
+                        throw;
                     }
                 }
                 else
