@@ -79,35 +79,24 @@ namespace Tests
 		[Fact]
 		public void MigratesToTheKeyTransferServiceAndImports()
 		{
-			int port = TcgGSKSTests.FreePort();
-			string serverArchive = System.IO.Path.GetTempFileName();
-			File.Delete(serverArchive);
 			Guid uuid = NewKey(true);
-			KtmUrl("http://127.0.0.1:" + port + "/ETSKTMService.asmx");
-			try
+			using (Service())
 			{
-				using (new KeyTransferServer(port, serverArchive, "alice", "secret"))
+				using (AnswerCredentials("alice", "secret"))
 				{
-					using (AnswerCredentials("alice", "secret"))
-					{
-						new TcgMigrationProvider().Migrate(Name, 2);
-						DeleteKey();
-						new TcgMigrationProvider().Import(Name, 2);
-					}
-					Assert.Equal(uuid, LoadedUuid());
-					using (AnswerCredentials("alice", "wrong"))
-						Assert.Equal(-10054, Assert.Throws<COMException>(() => new TcgMigrationProvider().Migrate(Name, 2)).ErrorCode);
-					using (AnswerCredentials(null, null))
-						Assert.Equal(-10055, Assert.Throws<COMException>(() => new TcgMigrationProvider().Migrate(Name, 2)).ErrorCode);
+					new TcgMigrationProvider().Migrate(Name, 2);
+					DeleteKey();
+					new TcgMigrationProvider().Import(Name, 2);
 				}
-			}
-			finally
-			{
-				File.Delete(serverArchive);
+				Assert.Equal(uuid, LoadedUuid());
+				using (AnswerCredentials("alice", "wrong"))
+					Assert.Equal(-10054, Assert.Throws<COMException>(() => new TcgMigrationProvider().Migrate(Name, 2)).ErrorCode);
+				using (AnswerCredentials(null, null))
+					Assert.Equal(-10055, Assert.Throws<COMException>(() => new TcgMigrationProvider().Migrate(Name, 2)).ErrorCode);
 			}
 		}
 
-		readonly string serverArchive = System.IO.Path.GetTempFileName() + ".ktm";
+		readonly string serverArchive = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".ktm");
 
 		/// <summary>Starts the key transfer service stand-in on a free port with serverArchive and
 		/// points KtmUrl at it.</summary>
