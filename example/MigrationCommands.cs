@@ -5,7 +5,7 @@ using Wave.TCG.ClientServices;
 
 namespace Example
 {
-	/// <summary>Commands for 005's key migration (job 26), to the archive file or the key transfer
+	/// <summary>Commands for 005's key migration, to the archive file or the key transfer
 	/// service that KtmUrl names. The service's credentials dialog is answered with KTM_USER,
 	/// KTM_PASSWORD and KTM_DOMAIN when KTM_USER is set.</summary>
 	static class MigrationCommands

@@ -7,7 +7,7 @@ using Wave.ESC.PVMgr;
 
 namespace Example
 {
-	/// <summary>Commands for the jobs of 003_WaveESCPVMgr (jobs 13-14).</summary>
+	/// <summary>Commands for the jobs of 003_WaveESCPVMgr.</summary>
 	static class PasswordVaultCommands
 	{
 		internal static bool Run(string[] args)

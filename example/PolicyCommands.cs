@@ -5,7 +5,7 @@ using Wave.ESC.Policy;
 
 namespace Example
 {
-	/// <summary>Commands for the jobs of 002_WaveESCPolicy (jobs 7-12).</summary>
+	/// <summary>Commands for the jobs of 002_WaveESCPolicy.</summary>
 	static class PolicyCommands
 	{
 		// Spelled as UserPolicy spells them: Mono keeps a key opened under another spelling apart

@@ -12,7 +12,7 @@ using Timer = System.Windows.Forms.Timer;
 
 namespace Example
 {
-	/// <summary>Commands for the jobs of 001_WaveUserInterface2 (jobs 1-6).</summary>
+	/// <summary>Commands for the jobs of 001_WaveUserInterface2.</summary>
 	static class UserInterfaceCommands
 	{
 		internal static bool Run(string[] args)

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Jobs 13-14: 003_WaveESCPVMgr.</summary>
+	/// <summary>003_WaveESCPVMgr.</summary>
 	public class PasswordVaultTests : IDisposable
 	{
 		// Where ManagePasswords starts the viewer: Program Files, which Mono names "".

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Jobs 7-12: 002_WaveESCPolicy.</summary>
+	/// <summary>002_WaveESCPolicy.</summary>
 	public class PolicyTests : IDisposable
 	{
 		const string MachinePolicy = @"SOFTWARE\Policies\Wave Systems Corp\Authentication Manager";

@@ -15,7 +15,7 @@ using Timer = System.Windows.Forms.Timer;
 
 namespace Tests
 {
-	/// <summary>Jobs 1-6: 001_WaveUserInterface2.</summary>
+	/// <summary>001_WaveUserInterface2.</summary>
 	public class UserInterfaceTests : IDisposable
 	{
 		const string Xml = "<plugin xmlns='http://www.vendor.example/2004/schemas/esc'><version>1.2</version><order>4</order>"

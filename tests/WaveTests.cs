@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Job 15: document vaults, on the vault product's stand-in marked installed.</summary>
+	/// <summary>Document vaults, on the vault product's stand-in marked installed.</summary>
 	public class DataEncryptionPluginTests : IDisposable
 	{
 		readonly IDataEncryptionPlugin plugin = new IDataEncryptionPlugin();
@@ -78,7 +78,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 16: which tabs hide, and the data encryption plugin with them.</summary>
+	/// <summary>Which tabs hide, and the data encryption plugin with them.</summary>
 	public class WaveApplicationsPluginTests : IDisposable
 	{
 		const string SSM_KEY = @"SOFTWARE\Policies\Wave Systems Corp\Installer";
@@ -164,7 +164,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 17: right-to-left cultures, the CAPI check and the help file.</summary>
+	/// <summary>Right-to-left cultures, the CAPI check and the help file.</summary>
 	public class CommonTests : IDisposable
 	{
 		readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
