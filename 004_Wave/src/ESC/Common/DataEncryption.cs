@@ -190,12 +190,12 @@ namespace Wave.ESC.Common
                     // The vault drive is sent as the numeric code of its first character in
                     // lParam, for example "E" becomes 69. This index throws on a null or empty
                     // string, but that line is reached only after a logon has succeeded.
-                    IntPtr strvaultDriveLetter = new IntPtr(Convert.ToInt32(sVaultDriveLetter[0]));
+                    IntPtr driveLetterCode = new IntPtr(Convert.ToInt32(sVaultDriveLetter[0]));
                     // Message 1045 is sent to the window titled "WxUserService", and the security
                     // centre's own window handle goes in wParam. FindWindow returns IntPtr.Zero
                     // when a window is missing, and SendMessage's result is ignored, so a missing
                     // viewer does not change the value returned.
-                    SendMessage(viewer, 1045, escUIhWnd, strvaultDriveLetter);
+                    SendMessage(viewer, 1045, escUIhWnd, driveLetterCode);
                 }
             }
             catch (Exception ex)
