@@ -286,13 +286,13 @@ namespace Wave.ESC.Common
                             // the offset follows the process bitness: 4 bytes in a 32-bit process,
                             // 8 in a 64-bit one. The state field is still read as only four bytes
                             // at offset 0.
-                            IntPtr CurrentPointer = new IntPtr(pArray[j] + System.IntPtr.Size);
-                            IntPtr Ptrs1 = Marshal.ReadIntPtr(CurrentPointer);
-                            string sDriveLetter = Marshal.PtrToStringBSTR(Ptrs1);
+                            IntPtr DriveLetterPointer = new IntPtr(pArray[j] + System.IntPtr.Size);
+                            IntPtr driveLetterBstr = Marshal.ReadIntPtr(DriveLetterPointer);
+                            string sDriveLetter = Marshal.PtrToStringBSTR(driveLetterBstr);
 
                             IntPtr VaultNamePointer = new IntPtr(pArray[j] + 2 * System.IntPtr.Size);
-                            IntPtr Ptrs2 = Marshal.ReadIntPtr(VaultNamePointer);
-                            string sVaultName = Marshal.PtrToStringBSTR(Ptrs2);
+                            IntPtr vaultNameBstr = Marshal.ReadIntPtr(VaultNamePointer);
+                            string sVaultName = Marshal.PtrToStringBSTR(vaultNameBstr);
 
                             global::Wave.VaultInterface.VAULTINFO typedVaultInfo = new global::Wave.VaultInterface.VAULTINFO();
                             typedVaultInfo.nState = state;
