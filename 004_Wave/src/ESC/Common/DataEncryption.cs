@@ -294,13 +294,13 @@ namespace Wave.ESC.Common
                             IntPtr vaultNameBstr = Marshal.ReadIntPtr(VaultNamePointer);
                             string sVaultName = Marshal.PtrToStringBSTR(vaultNameBstr);
 
-                            global::Wave.VaultInterface.VAULTINFO typedVaultInfo = new global::Wave.VaultInterface.VAULTINFO();
-                            typedVaultInfo.nState = state;
-                            typedVaultInfo.bstrDriverLetter = sDriveLetter;
-                            typedVaultInfo.bstrVaultName = sVaultName;
+                            global::Wave.VaultInterface.VAULTINFO vaultInfo = new global::Wave.VaultInterface.VAULTINFO();
+                            vaultInfo.nState = state;
+                            vaultInfo.bstrDriverLetter = sDriveLetter;
+                            vaultInfo.bstrVaultName = sVaultName;
 
-                            string strVaultName = typedVaultInfo.bstrVaultName;
-                            string sDriverLetter = typedVaultInfo.bstrDriverLetter;
+                            string strVaultName = vaultInfo.bstrVaultName;
+                            string sDriverLetter = vaultInfo.bstrDriverLetter;
 
                             Trace.WriteLine("DocMgr.ListVault strVaultName = " + strVaultName + " sDriveLetter = " + sDriverLetter);
 
