@@ -60,7 +60,7 @@ namespace Wave.ESC.Policy
                 {
                     // Throws if the value is stored as anything other than a DWORD; the catch then
                     // reports true.
-                    manageTPM = (int)subKey.GetValue(TPM_MGMT_POLICY_REG_VALUE_NAME, /* default val*/(int)0);
+                    manageTPM = (int)subKey.GetValue(TPM_MGMT_POLICY_REG_VALUE_NAME, /* default val*/0);
                     // Only exactly 1 disables local management; any other number, including 0,
                     // allows it.
                     retVal = (manageTPM == 1 ? false : true);
