@@ -26,11 +26,10 @@ namespace Wave.UserInterface2.Controls
 			// control plugin that entry must name a DLL, and it must be an absolute path for
 			// LoadFile.
 			assembly = Assembly.LoadFile( assembly_path ) ;
-			Type T = assembly.GetType("TestControl.UserControl") ;
-			// The type must have a public parameterless constructor; a missing type makes T null
+			Type controlType = assembly.GetType("TestControl.UserControl") ;
+			// The type must have a public parameterless constructor; a missing type makes controlType null
 			// and throws here.
-			Object obj = T.GetConstructor(Type.EmptyTypes).Invoke(Type.EmptyTypes) ;
-			Control c = obj as Control ;
+			Control c = controlType.GetConstructor(Type.EmptyTypes).Invoke(Type.EmptyTypes) as Control ;
 			this.Controls.Add(c);
 			
 		}
