@@ -219,8 +219,7 @@ namespace Wave.UserInterface2.Controls
 		/// </summary>
 		public void ValidationHandler(Object sender, ValidationEventArgs args)
 		{
-			string output = args.Message ;
-			throw new Exception(output) ;
+			throw new Exception(args.Message) ;
 		}
 		public Icon BigIcon
 		{
