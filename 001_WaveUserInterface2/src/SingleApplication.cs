@@ -78,8 +78,8 @@ namespace Wave.UserInterface2
 			StringBuilder sb=new System.Text.StringBuilder(256);
 			// Titles longer than 255 characters are cut off, so they never equal a longer sTitle.
 			GetWindowText((int)windowHandle,sb,sb.Capacity);
-			string temp=sb.ToString();
-			if  (temp==sTitle) 
+			string windowTitle=sb.ToString();
+			if  (windowTitle==sTitle) 
 			{
 				// Restore first so a minimized window is shown before it is brought to the front.
 				ShowWindow(windowHandle,SW_RESTORE);
