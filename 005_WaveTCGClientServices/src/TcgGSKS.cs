@@ -328,23 +328,23 @@ namespace Wave.TCG.ClientServices
             if (RetrievedCertificate == null)
                 return (int)CSP_ERROR_CODE.AIK_INVALID;
 
-            IntPtr pByte = IntPtr.Zero;
+            IntPtr pCertContext = IntPtr.Zero;
             IntPtr hProvHandle = IntPtr.Zero;
-            uint nProvBlobSz = 0;
+            uint dwKeySpec = 0;
             bool bCallerFree = false;
             uint nParam = 0;
             uint PP_NAME = 6;
 
             // Get Handle of the Certificate
             //---------------------------------------
-            pByte = RetrievedCertificate.Handle;
+            pCertContext = RetrievedCertificate.Handle;
 
 
-            if ( ! crypt32API.CryptAcquireCertificatePrivateKey(pByte,
+            if ( ! crypt32API.CryptAcquireCertificatePrivateKey(pCertContext,
                                                          nParam,
                                                          IntPtr.Zero,
                                                          ref hProvHandle,
-                                                         ref nProvBlobSz,
+                                                         ref dwKeySpec,
                                                          ref bCallerFree))
             {
                 String lastError = crypt32API.GetWin32ErrorCode(Marshal.GetLastWin32Error());
@@ -387,7 +387,7 @@ namespace Wave.TCG.ClientServices
                 return (int)BASIC_ERROR_CODE.FAILED;
             }
 
-            return (int)0;
+            return 0;
         }
 
         /// <summary>
