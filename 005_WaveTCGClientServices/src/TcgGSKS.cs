@@ -1381,17 +1381,17 @@ namespace Wave.TCG.ClientServices
                 dwKeyFlags = CRYPT_KEY_MACHINE;
             }
 
-            string KeyUUID_tmp = "";
+            string KeyName_tmp = "";
             int KeySpec_tmp = 0;
             int retVal = 0;
 
-            CPKIServices Key = new CPKIServicesClass();
-            // The container name comes back in KeyUUID_tmp. dwKeyFlags is passed by ref but is not
+            CPKIServices CPkiSvc = new CPKIServicesClass();
+            // The container name comes back in KeyName_tmp. dwKeyFlags is passed by ref but is not
             // read afterwards.
-            retVal = Key.GetKeyName( 
+            retVal = CPkiSvc.GetKeyName( 
                         Provider,
                         KeyUUID,
-                        ref KeyUUID_tmp,
+                        ref KeyName_tmp,
                         ref KeySpec_tmp,
                         ref dwKeyFlags);
             if (retVal != 0)
@@ -1400,8 +1400,8 @@ namespace Wave.TCG.ClientServices
             }
             else
             {
-                TCGLog.WriteLogEntry(TCGLogLevel.LOG_TRACE, "TcgGSKS.GetKeyName -> Found KeyName: " + KeyUUID_tmp + " for keyID: " + KeyUUID , retVal);
-                KeyName = KeyUUID_tmp;
+                TCGLog.WriteLogEntry(TCGLogLevel.LOG_TRACE, "TcgGSKS.GetKeyName -> Found KeyName: " + KeyName_tmp + " for keyID: " + KeyUUID , retVal);
+                KeyName = KeyName_tmp;
                 KeySpec = KeySpec_tmp;
             }
             TCGLog.WriteLogEntry(TCGLogLevel.LOG_TRACE, "TcgGSKS.GetKeyName -> Exit");
