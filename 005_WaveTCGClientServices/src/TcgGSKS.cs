@@ -452,7 +452,7 @@ namespace Wave.TCG.ClientServices
 
         /// ---------------------------------------------------------------
         /// <summary>
-        /// Same as the CertifyAncGenerateSKAE method but works with the CAPI CSP
+        /// Same as the CertifyAndGenerateSKAE method but works with the CAPI CSP
         /// </summary>
         public int CertifyAndGenerateSKAECAPI(
                             String AIKUUID,
@@ -1098,7 +1098,7 @@ namespace Wave.TCG.ClientServices
                         KeyUUID,
                         KeyPassword,
                         dwFlag,   
-                        (object)Nonce_array,   // generateChallenge_in
+                        Nonce_array,   // generateChallenge_in
                         out o_challenge_out,
                         out o_challengeID_out,
                         out returnData);
@@ -1128,21 +1128,20 @@ namespace Wave.TCG.ClientServices
                 // GenerateSKAE consumes the response, challenge ID and challenge from
                 // CertifyTPMKey, so it must run after a successful certify. The AIK password is
                 // not needed because the AIK certificate is supplied.
-                object SKAEInifoObject = CPkiSvc.GenerateSKAE(
+                object SKAEInfoObject = CPkiSvc.GenerateSKAE(
                                                     "bogus",               // pwd  we don't need this because we have the aik cert
-                                                    (object)CertificateBlob,   // aikcert
+                                                    CertificateBlob,   // aikcert
                                                     returnData,                //response
                                                     o_challengeID_out,         //challengeID
                                                     o_challenge_out);          //challenge  
-                if (SKAEInifoObject == null)
+                if (SKAEInfoObject == null)
                 {
                     TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TCGGSKS.CertifyAndGenerate - Failed to create SKAE data for key");
                     return (int)CERTIFY_GENERATE_ERROR_CODE.GENERATE_SKAE_FAIL;
                 }
 
-                byte[] SKAEInfo = (byte[])SKAEInifoObject;
-                String tmpb64 = Convert.ToBase64String(SKAEInfo);
-                SKAEB64 = tmpb64;
+                byte[] SKAEInfo = (byte[])SKAEInfoObject;
+                SKAEB64 = Convert.ToBase64String(SKAEInfo);
 
                 TCGLog.WriteLogEntry(TCGLogLevel.LOG_INFO, "TCGGSKS.CertifyAndGenerate -  Generated SKAE extension info");
             }
