@@ -152,8 +152,8 @@ namespace Wave.TCG.ClientServices
                 // Success therefore means the name is taken, and the handle is released at once.
                 // This check runs before the owner-auth and network steps, so a name clash is
                 // reported first.
-                Boolean didOpen = crypt32API.CryptAcquireContext(out hProv, AIKName, WAVE_CSP_NAME, PROV_RSA_FULL, dwFlag);
-                if (didOpen == true)
+                Boolean succeeded = crypt32API.CryptAcquireContext(out hProv, AIKName, WAVE_CSP_NAME, PROV_RSA_FULL, dwFlag);
+                if (succeeded == true)
                 {
                     TCGLog.WriteLogEntry(TCGLogLevel.LOG_TRACE, "TcgGSKS._CreateAIKEx - Key specified already exists!");
                     crypt32API.CryptReleaseContext(hProv, 0);
@@ -211,8 +211,8 @@ namespace Wave.TCG.ClientServices
                 // This links the certificate context to its private key before store.Add, so the
                 // stored copy carries the link. DeleteAIK later relies on that link to find the
                 // container. A failure is only logged, and the certificate is still stored.
-                didOpen = crypt32API.CryptFindCertificateKeyProvInfo(pCert, CRYPT_FIND_MACHINE_KEYSET_FLAG, ppvData);
-                if (!didOpen)
+                succeeded = crypt32API.CryptFindCertificateKeyProvInfo(pCert, CRYPT_FIND_MACHINE_KEYSET_FLAG, ppvData);
+                if (!succeeded)
                 {
                     String lastError = crypt32API.GetWin32ErrorCode(Marshal.GetLastWin32Error());
                     TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgGSKS::_CreateAIKEx - Failed to associate AIK cert with private key" + lastError);
@@ -1213,13 +1213,13 @@ namespace Wave.TCG.ClientServices
                 type = PROV_RSA_SCHANNEL;
             }
 
-            bool didOpen = crypt32API.CryptAcquireContext(out hProvIdentity,
+            bool succeeded = crypt32API.CryptAcquireContext(out hProvIdentity,
                                              KeyContainerName,
                                              Provider,
                                              type,
                                              dwFlags);
 
-            if (!didOpen)
+            if (!succeeded)
             {
                 lastError = crypt32API.GetWin32ErrorCode(Marshal.GetLastWin32Error());
                 TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgGSKS::GetKeyID - CryptAcquireContext failed to find: " + Provider + "/" + KeyContainerName + " " + lastError);
@@ -1240,9 +1240,9 @@ namespace Wave.TCG.ClientServices
                 dwKeySpec = KEY_SPEC.KEYSPEC_SIGNATURE;
             }
             IntPtr hKey = IntPtr.Zero;
-            didOpen = crypt32API.CryptGetUserKey(hProvIdentity, dwKeySpec, ref hKey);
+            succeeded = crypt32API.CryptGetUserKey(hProvIdentity, dwKeySpec, ref hKey);
 
-            if (!didOpen)
+            if (!succeeded)
             {
                 lastError = crypt32API.GetWin32ErrorCode(Marshal.GetLastWin32Error());
                 TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgGSKS::GetKeyID - CryptGetUserKey failed for: " 
@@ -1259,13 +1259,13 @@ namespace Wave.TCG.ClientServices
 
             // The first call, with a null buffer, only returns the size in blobLen. The second
             // call fills the buffer.
-            didOpen = crypt32API.CryptGetKeyParam(hKey,
+            succeeded = crypt32API.CryptGetKeyParam(hKey,
                                     KP_KEY_ID,
                                     null,
                                     ref blobLen,
                                     0);
 
-            if (!didOpen)
+            if (!succeeded)
             {
                 lastError = crypt32API.GetWin32ErrorCode(Marshal.GetLastWin32Error());
                 TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgGSKS::GetKeyID - CryptGetKeyParam failed" + lastError);
@@ -1280,13 +1280,13 @@ namespace Wave.TCG.ClientServices
 
             // Get the key data
             //------------------
-            didOpen = crypt32API.CryptGetKeyParam(hKey,
+            succeeded = crypt32API.CryptGetKeyParam(hKey,
                                     KP_KEY_ID,
                                     KeyDataBuffer,
                                     ref blobLen,
                                     0);
 
-            if (!didOpen)
+            if (!succeeded)
             {
                 lastError = crypt32API.GetWin32ErrorCode(Marshal.GetLastWin32Error());
                 TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgGSKS::GetKeyID - CryptGetKeyParam failed" + lastError);
@@ -1326,14 +1326,14 @@ namespace Wave.TCG.ClientServices
             KeyUUID = KeyUUID.ToUpper();
 
             // cleanup
-            didOpen = crypt32API.CryptDestroyKey(hKey);
-            if (!didOpen)
+            succeeded = crypt32API.CryptDestroyKey(hKey);
+            if (!succeeded)
             {
                 lastError = crypt32API.GetWin32ErrorCode(Marshal.GetLastWin32Error());
                 TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgGSKS::GetKeyID - CryptDestroy failed" + lastError);
             }
-            didOpen = crypt32API.CryptReleaseContext(hProvIdentity, 0);
-            if (!didOpen)
+            succeeded = crypt32API.CryptReleaseContext(hProvIdentity, 0);
+            if (!succeeded)
             {
                 lastError = crypt32API.GetWin32ErrorCode(Marshal.GetLastWin32Error());
                 TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgGSKS::GetKeyID - CryptReleaseContext failed" + lastError);
