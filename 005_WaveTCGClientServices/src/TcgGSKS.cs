@@ -564,11 +564,11 @@ namespace Wave.TCG.ClientServices
                 {
                     // Here the nonce must be an object[] of boxed bytes. A byte[], or an element
                     // that is not a boxed byte, fails the cast and returns FAILED.
-                    object[] o = (object[])Nonce;
+                    object[] nonceItems = (object[])Nonce;
 
-                    Nonce_Array = new byte[o.GetLength(0)];
+                    Nonce_Array = new byte[nonceItems.GetLength(0)];
                     int ctr = 0;
-                    foreach(object objItem in (object[])Nonce)
+                    foreach(object objItem in nonceItems)
                     {
                         Nonce_Array[ctr] = (byte)objItem;
                         ctr++;
