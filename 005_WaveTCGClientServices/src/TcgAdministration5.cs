@@ -90,21 +90,21 @@ namespace Wave.TCG.ClientServices
 				{
 					// Each key name is a CLSID GUID, so a key's own name rarely matches the prefix
 					// test; the CodeBase search of its subtree is what usually finds a match.
-					RegistryKey clsidInprocServerKey = clsidRoot.OpenSubKey(clsidSubKey);
+					RegistryKey clsidKey = clsidRoot.OpenSubKey(clsidSubKey);
 
-					if (clsidInprocServerKey != null)
+					if (clsidKey != null)
 					{
 						//We are looking for a subkey that references the TcgClientServices or that contains Wave.TCG.ClientService.
-						if (clsidInprocServerKey.Name.StartsWith("Wave.TCG.ClientService") || ContainsWaveTcgClientServicesClass(clsidInprocServerKey))
+						if (clsidKey.Name.StartsWith("Wave.TCG.ClientService") || ContainsWaveTcgClientServicesClass(clsidKey))
 						{
 							// The key is closed before its tree is deleted and closed again
 							// afterwards; a second Close on a RegistryKey does nothing.
-							clsidInprocServerKey.Close();
+							clsidKey.Close();
 							clsidRoot.DeleteSubKeyTree(clsidSubKey);
 					
 						}
 
-						clsidInprocServerKey.Close();
+						clsidKey.Close();
 					}
 				}
 
