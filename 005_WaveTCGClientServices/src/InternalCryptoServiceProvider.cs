@@ -110,8 +110,7 @@ namespace Wave.TCG.ClientServices
                     else
                         throw new CryptographicException(lastError);
                 }
-				TcgKeyParameters tkp = new TcgKeyParameters(rkp);
-				return tkp;
+				return new TcgKeyParameters(rkp);
 
 			}
 
@@ -133,8 +132,6 @@ namespace Wave.TCG.ClientServices
 		internal void SetProvParam(TcgKeyParameters tcgParams, int dwFlags)
 		{
 			RSA_KEY_PARAMS rkp = tcgParams.ProvParams;
-			//The size of the structure is fixedsize;
-			int  size = Marshal.SizeOf ( typeof (RSA_KEY_PARAMS) );
 
 			if(!Win32CryptoApi.CryptSetProvParam(tcgCspHandle, TcgKeyParameters.PP_TCG_KEYPARAM,  ref rkp,dwFlags))
 			{
