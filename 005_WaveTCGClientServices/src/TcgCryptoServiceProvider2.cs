@@ -2,6 +2,7 @@ using System;
 using System.Web.Services.Protocols;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
+using Wave.TCG.CSPHelper;
 
 namespace Wave.TCG.ClientServices
 {
@@ -45,24 +46,24 @@ namespace Wave.TCG.ClientServices
                     // scheme, and keyUsage is rewritten so the provider only ever sees
                     // USAGE_KEY_SIGNING.
                     case (int)KeyUsageType.USAGE_KEY_IDENTITY:
-                        algID = 2;
+                        algID = KEY_SPEC.KEYSPEC_SIGNATURE;
                         this.tcgKeyParams.ProvParams.keyParams.encScheme = (int)EncryptionScheme.ES_NONE;
                         this.tcgKeyParams.ProvParams.keyParams.sigScheme = (int)SignatureScheme.SS_RSASSAPKCS1v15_DER;
                         keyUsage = (int)KeyUsageType.USAGE_KEY_SIGNING;
                         break;
                     case (int)KeyUsageType.USAGE_KEY_SIGNING:
-                        algID = 2;
+                        algID = KEY_SPEC.KEYSPEC_SIGNATURE;
                         this.tcgKeyParams.ProvParams.keyParams.encScheme = (int)EncryptionScheme.ES_NONE;
                         this.tcgKeyParams.ProvParams.keyParams.sigScheme = (int)SignatureScheme.SS_RSASSAPKCS1v15_SHA1;
                         break;
                     case (int)KeyUsageType.USAGE_KEY_STANDARD:
-                        algID = 1;
+                        algID = KEY_SPEC.KEYSPEC_KEYEXCHANGE;
                         this.tcgKeyParams.ProvParams.keyParams.encScheme = (int)EncryptionScheme.ES_RSAESPKCSv15;
                         this.tcgKeyParams.ProvParams.keyParams.sigScheme = (int)SignatureScheme.SS_NONE;
                         break;
                     case (int)KeyUsageType.USAGE_KEY_STORAGE:
                     case (int)KeyUsageType.USAGE_KEY_BIND:
-                        algID = 1;
+                        algID = KEY_SPEC.KEYSPEC_KEYEXCHANGE;
                         this.tcgKeyParams.ProvParams.keyParams.encScheme = (int)EncryptionScheme.ES_RSAESOAEP_SHA1_MGF1;
                         this.tcgKeyParams.ProvParams.keyParams.sigScheme = (int)SignatureScheme.SS_NONE;
                         // Storage and bind keys accept only 2048 bits. Any other size is rejected
@@ -74,7 +75,7 @@ namespace Wave.TCG.ClientServices
                         }
                         break;
                     case (int)KeyUsageType.USAGE_KEY_LEGACY:
-                        algID = 1;
+                        algID = KEY_SPEC.KEYSPEC_KEYEXCHANGE;
                         this.tcgKeyParams.ProvParams.keyParams.encScheme = (int)EncryptionScheme.ES_RSAESPKCSv15;
                         this.tcgKeyParams.ProvParams.keyParams.sigScheme = (int)SignatureScheme.SS_RSASSAPKCS1v15_SHA1;
                         break;
