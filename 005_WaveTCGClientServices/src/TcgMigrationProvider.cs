@@ -544,7 +544,7 @@ namespace Wave.TCG.ClientServices
                 throw new COMException("E_TPM_INVALID_STATE", -10058);
 
             bool noSettingsfile = false;
-            bool noKeyFound = false;
+            bool keyFound = false;
             try
             {
                 if (localArchive == false)
@@ -553,7 +553,7 @@ namespace Wave.TCG.ClientServices
                     try
                     {
                         Import(keyName, 1);
-                        noKeyFound = true;
+                        keyFound = true;
                     }
                     catch (COMException e)
                     {
@@ -563,7 +563,7 @@ namespace Wave.TCG.ClientServices
                     try
                     {
                         Import(keyName, 2);
-                        noKeyFound = true;
+                        keyFound = true;
                     }
                     catch (COMException e)
                     {
@@ -598,7 +598,7 @@ namespace Wave.TCG.ClientServices
 
                             if (friendlyName.InnerText == keyName)
                             {
-                                noKeyFound = true;
+                                keyFound = true;
 
                                 XmlNode description = node.SelectSingleNode("description");
 
@@ -644,7 +644,7 @@ namespace Wave.TCG.ClientServices
             {
                 throw new COMException("TM_CANNOT_OPEN_ARCHIVE_FILE", TM_CANNOT_OPEN_ARCHIVE_FILE);
             }
-            if (noKeyFound == false)
+            if (keyFound == false)
             {
                 throw new COMException("E_KEY_NOT_FOUND", 
                     -10050);
@@ -658,7 +658,7 @@ namespace Wave.TCG.ClientServices
                 throw new COMException("E_TPM_INVALID_STATE", -10058);
 
             bool noSettingsfile = false;
-            bool noKeyFound = false;
+            bool keyFound = false;
             try
             {
                 if (localArchive == false)
@@ -692,7 +692,7 @@ namespace Wave.TCG.ClientServices
 
                             if (friendlyName.InnerText == keyName)
                             {
-                                noKeyFound = true;
+                                keyFound = true;
 
                                 XmlNode description = node.SelectSingleNode("description");
 
@@ -724,7 +724,7 @@ namespace Wave.TCG.ClientServices
             {
                 throw new COMException("TM_CANNOT_OPEN_ARCHIVE_FILE", TM_CANNOT_OPEN_ARCHIVE_FILE);
             }
-            if (noKeyFound == false)
+            if (keyFound == false)
             {
                 throw new COMException("E_KEY_NOT_FOUND", 
                     -10050);
@@ -739,7 +739,7 @@ namespace Wave.TCG.ClientServices
                 throw new COMException("E_TPM_INVALID_STATE", -10058);
 
             bool noSettingsfile = false;
-            bool noKeyFound = false;
+            bool keyFound = false;
             try
             {
                 if (localArchive == false)
@@ -772,7 +772,7 @@ namespace Wave.TCG.ClientServices
                             XmlNode description = node.SelectSingleNode("description");
                             if (description.InnerText == (keyName + keyNumber.ToString()))
                             {
-                                noKeyFound = true;
+                                keyFound = true;
                                 XmlNode parentUUID = node.SelectSingleNode("parentUUID");
                                 MigrationManager.ITrustedKeyCollection keyCol = (MigrationManager.ITrustedKeyCollection)migrMgr.GetTrustedKeyCollection();
                                 MigrationManager.CTrustedKey parentKey = (MigrationManager.CTrustedKey)keyCol.Find(parentUUID.InnerText);
@@ -860,7 +860,7 @@ namespace Wave.TCG.ClientServices
             {
                 throw new COMException("TM_CANNOT_OPEN_ARCHIVE_FILE", TM_CANNOT_OPEN_ARCHIVE_FILE);
             }
-            if (noKeyFound == false)
+            if (keyFound == false)
                 throw new COMException("E_KEY_NOT_FOUND", -10050);
         }
 
@@ -877,7 +877,7 @@ namespace Wave.TCG.ClientServices
                 throw new COMException("E_TPM_INVALID_STATE", -10058);
 
             bool noSettingsfile = false;
-            bool noKeyFound = false;
+            bool keyFound = false;
             try
             {
                 if (localArchive == false)
@@ -972,7 +972,7 @@ namespace Wave.TCG.ClientServices
 
                                     if (description == targetKeyDesc)
                                     {
-                                        noKeyFound = true;
+                                        keyFound = true;
 
                                         MigrationManager.ITrustedKeyCollection keyCol = (MigrationManager.ITrustedKeyCollection)migrMgr.GetTrustedKeyCollection();
 
@@ -1132,7 +1132,7 @@ namespace Wave.TCG.ClientServices
                             XmlNode description = node.SelectSingleNode("description");
                             if (description.InnerText == (keyName + keyNumber.ToString()))
                             {
-                                noKeyFound = true;
+                                keyFound = true;
                                 XmlNode parentUUID = node.SelectSingleNode("parentUUID");
                                 MigrationManager.ITrustedKeyCollection keyCol = (MigrationManager.ITrustedKeyCollection)migrMgr.GetTrustedKeyCollection();
                                 MigrationManager.CTrustedKey parentKey = (MigrationManager.CTrustedKey)keyCol.Find(parentUUID.InnerText);
@@ -1287,7 +1287,7 @@ namespace Wave.TCG.ClientServices
             {
                 throw new COMException("TM_CANNOT_OPEN_ARCHIVE_FILE", TM_CANNOT_OPEN_ARCHIVE_FILE);
             }
-            if (noKeyFound == false)
+            if (keyFound == false)
             {
                 throw new COMException("E_KEY_NOT_FOUND", -10050);
             }
