@@ -101,14 +101,14 @@ namespace Wave.TCG.ClientServices
             try
             {
                 if (csp.IsKeyLoaded() == false)
-                    throw new COMException("E_KEY_NOT_LOADED", -10053);
+                    throw new COMException("E_KEY_NOT_LOADED", TcgErrorCodes.E_KEY_NOT_LOADED);
                 TcgAdministration admin = new TcgAdministration();
 
                 if (admin.TpmEnabled == false ||
                 admin.TpmOwned == false ||
                 admin.TpmActivated == false)
                 {
-                    throw new COMException("E_TPM_INVALID_STATE", -10058);
+                    throw new COMException("E_TPM_INVALID_STATE", TcgErrorCodes.E_TPM_INVALID_STATE);
                 }
 
                 MigrationManager.ITrustedKeyCollection keyCol = (MigrationManager.ITrustedKeyCollection)migrMgr.GetTrustedKeyCollection();
@@ -181,7 +181,7 @@ namespace Wave.TCG.ClientServices
                     }
                     else
                     {
-                        throw new COMException("E_CANCEL", -10055);
+                        throw new COMException("E_CANCEL", TcgErrorCodes.E_CANCEL);
                     }
 
                     X509Certificate2 cert = new X509Certificate2();
@@ -236,7 +236,7 @@ namespace Wave.TCG.ClientServices
                                 string description = item.description;
                                 if (description == targetKeyDesc)
                                 {
-                                    throw new COMException("E_KEY_EXISTS", -10052);
+                                    throw new COMException("E_KEY_EXISTS", TcgErrorCodes.E_KEY_EXISTS);
                                 }
                             }
                         }
@@ -344,7 +344,7 @@ namespace Wave.TCG.ClientServices
                     }
                     catch
                     {
-                        throw new COMException("E_UNSPECIFIED", -10054);
+                        throw new COMException("E_UNSPECIFIED", TcgErrorCodes.E_UNSPECIFIED);
                     }
 
                 }
@@ -375,7 +375,7 @@ namespace Wave.TCG.ClientServices
 
                             if (description.InnerText == (csp.Name + csp.KeyNumber.ToString()))
                             {
-                                throw new COMException("E_KEY_EXISTS", -10052);
+                                throw new COMException("E_KEY_EXISTS", TcgErrorCodes.E_KEY_EXISTS);
                             }
                         }
                     }
@@ -435,7 +435,7 @@ namespace Wave.TCG.ClientServices
 
                     case -2147220736:
                     case -2147219712:
-                        errorCode = -10055;
+                        errorCode = TcgErrorCodes.E_CANCEL;
                         break;
 
                     case -2147220735:
@@ -453,7 +453,7 @@ namespace Wave.TCG.ClientServices
                         break;
 
                     case -2147024810:
-                        errorCode = -10057;
+                        errorCode = TcgErrorCodes.E_AUTH_FAIL;
                         break;
 
                     default:
@@ -463,7 +463,7 @@ namespace Wave.TCG.ClientServices
                         }
                         else
                         {
-                            errorCode = -10054;
+                            errorCode = TcgErrorCodes.E_UNSPECIFIED;
                         }
                         break;
                 }
@@ -485,7 +485,7 @@ namespace Wave.TCG.ClientServices
             string sCode = "Code: 0x";
 
             int found = message.LastIndexOf(sCode);
-            if (found == -1) return -10054;
+            if (found == -1) return TcgErrorCodes.E_UNSPECIFIED;
 
             int pos = found + sCode.Length;
             string code = message.Substring(pos);
@@ -534,14 +534,14 @@ namespace Wave.TCG.ClientServices
 
         public void Migrate(System.Guid uuid)
         {
-            throw new COMException("E_NOT_IMPLEMENTED", -10056);
+            throw new COMException("E_NOT_IMPLEMENTED", TcgErrorCodes.E_NOT_IMPLEMENTED);
         }
 
         public void Import(string keyName)
         {
             TcgAdministration admin = new TcgAdministration();
             if (admin.TpmEnabled == false || admin.TpmOwned == false || admin.TpmActivated == false)
-                throw new COMException("E_TPM_INVALID_STATE", -10058);
+                throw new COMException("E_TPM_INVALID_STATE", TcgErrorCodes.E_TPM_INVALID_STATE);
 
             bool noSettingsfile = false;
             bool keyFound = false;
@@ -557,7 +557,7 @@ namespace Wave.TCG.ClientServices
                     }
                     catch (COMException e)
                     {
-                        if (e.ErrorCode != -10050) throw;
+                        if (e.ErrorCode != TcgErrorCodes.E_KEY_NOT_FOUND) throw;
                     }
 
                     try
@@ -567,7 +567,7 @@ namespace Wave.TCG.ClientServices
                     }
                     catch (COMException e)
                     {
-                        if (e.ErrorCode != -10050) throw;
+                        if (e.ErrorCode != TcgErrorCodes.E_KEY_NOT_FOUND) throw;
                     }
                 }
                 else
@@ -647,7 +647,7 @@ namespace Wave.TCG.ClientServices
             if (keyFound == false)
             {
                 throw new COMException("E_KEY_NOT_FOUND", 
-                    -10050);
+                    TcgErrorCodes.E_KEY_NOT_FOUND);
             }
         }
 
@@ -655,7 +655,7 @@ namespace Wave.TCG.ClientServices
         {
             TcgAdministration admin = new TcgAdministration();
             if (admin.TpmEnabled == false || admin.TpmOwned == false || admin.TpmActivated == false)
-                throw new COMException("E_TPM_INVALID_STATE", -10058);
+                throw new COMException("E_TPM_INVALID_STATE", TcgErrorCodes.E_TPM_INVALID_STATE);
 
             bool noSettingsfile = false;
             bool keyFound = false;
@@ -663,7 +663,7 @@ namespace Wave.TCG.ClientServices
             {
                 if (localArchive == false)
                 {
-                    throw new COMException("E_NOT_IMPLEMENTED", -10056);
+                    throw new COMException("E_NOT_IMPLEMENTED", TcgErrorCodes.E_NOT_IMPLEMENTED);
                 }
                 else
                 {
@@ -727,7 +727,7 @@ namespace Wave.TCG.ClientServices
             if (keyFound == false)
             {
                 throw new COMException("E_KEY_NOT_FOUND", 
-                    -10050);
+                    TcgErrorCodes.E_KEY_NOT_FOUND);
             }
 
 
@@ -736,7 +736,7 @@ namespace Wave.TCG.ClientServices
         {
             TcgAdministration admin = new TcgAdministration();
             if (admin.TpmEnabled == false || admin.TpmOwned == false || admin.TpmActivated == false)
-                throw new COMException("E_TPM_INVALID_STATE", -10058);
+                throw new COMException("E_TPM_INVALID_STATE", TcgErrorCodes.E_TPM_INVALID_STATE);
 
             bool noSettingsfile = false;
             bool keyFound = false;
@@ -744,7 +744,7 @@ namespace Wave.TCG.ClientServices
             {
                 if (localArchive == false)
                 {
-                    throw new COMException("E_NOT_IMPLEMENTED", -10056);
+                    throw new COMException("E_NOT_IMPLEMENTED", TcgErrorCodes.E_NOT_IMPLEMENTED);
                 }
                 else
                 {
@@ -829,23 +829,23 @@ namespace Wave.TCG.ClientServices
                 switch (e.ErrorCode)
                 {
                     case -2147220735:
-                        throw new COMException(e.Message, -10054);
+                        throw new COMException(e.Message, TcgErrorCodes.E_UNSPECIFIED);
                     case -2147220725:
                         throw new COMException(e.Message, TM_SERVICE_NOT_INITIALIZED);
                     case -2147220724:
                         throw new COMException(e.Message, TM_FAIL_REMOVE_KEY);
                     case -2147220723:
-                        throw new COMException("TcgErrorCodes.E_KEY_EXISTS", -10052);
+                        throw new COMException("TcgErrorCodes.E_KEY_EXISTS", TcgErrorCodes.E_KEY_EXISTS);
 
                     default:
                         uint hr = (uint)e.ErrorCode;
                         if (hr == ERROR_INVALID_PASSWORD)
                         {
-                            throw new COMException("E_AUTH_FAILURE", -10057);
+                            throw new COMException("E_AUTH_FAILURE", TcgErrorCodes.E_AUTH_FAIL);
                         }
                         else if (hr == ERROR_CANCELLED)
                         {
-                            throw new COMException("E_CANCEL", -10055);
+                            throw new COMException("E_CANCEL", TcgErrorCodes.E_CANCEL);
                         }
                         else
                             throw;
@@ -861,20 +861,20 @@ namespace Wave.TCG.ClientServices
                 throw new COMException("TM_CANNOT_OPEN_ARCHIVE_FILE", TM_CANNOT_OPEN_ARCHIVE_FILE);
             }
             if (keyFound == false)
-                throw new COMException("E_KEY_NOT_FOUND", -10050);
+                throw new COMException("E_KEY_NOT_FOUND", TcgErrorCodes.E_KEY_NOT_FOUND);
         }
 
 
 
         public void Import(System.Guid uuid)
         {
-            throw new COMException("E_NOT_IMPLEMENTED", -10056);
+            throw new COMException("E_NOT_IMPLEMENTED", TcgErrorCodes.E_NOT_IMPLEMENTED);
         }
         public void Import(string keyName, int keyNumber)
         {
             TcgAdministration admin = new TcgAdministration();
             if (admin.TpmEnabled == false || admin.TpmOwned == false || admin.TpmActivated == false)
-                throw new COMException("E_TPM_INVALID_STATE", -10058);
+                throw new COMException("E_TPM_INVALID_STATE", TcgErrorCodes.E_TPM_INVALID_STATE);
 
             bool noSettingsfile = false;
             bool keyFound = false;
@@ -935,7 +935,7 @@ namespace Wave.TCG.ClientServices
                     }
                     else
                     {
-                        throw new COMException("E_CANCEL", -10055);
+                        throw new COMException("E_CANCEL", TcgErrorCodes.E_CANCEL);
                     }
 
 
@@ -1038,7 +1038,7 @@ namespace Wave.TCG.ClientServices
                                                 case -2147220725:
                                                     throw new COMException("TM_SERVICE_NOT_INITIALIZED", TM_SERVICE_NOT_INITIALIZED);
                                                 case -2147220723:
-                                                    throw new COMException("E_KEY_EXISTS", -10052);
+                                                    throw new COMException("E_KEY_EXISTS", TcgErrorCodes.E_KEY_EXISTS);
                                                 case -2147220724:
                                                     MigrationManager.CTrustedKey keyToRemove = (MigrationManager.CTrustedKey)keyCol.Find(migPkg.UUID);
                                                     if (keyToRemove != null)
@@ -1054,7 +1054,7 @@ namespace Wave.TCG.ClientServices
                                                     }
                                                     break;
                                                 default:
-                                                    throw new COMException("E_UNSPECIFIED", -10054);
+                                                    throw new COMException("E_UNSPECIFIED", TcgErrorCodes.E_UNSPECIFIED);
                                             }
                                             // retry
                                             try
@@ -1063,7 +1063,7 @@ namespace Wave.TCG.ClientServices
                                             }
                                             catch
                                             {
-                                                throw new COMException("IFX/NTRU Clean import fails", -10054);
+                                                throw new COMException("IFX/NTRU Clean import fails", TcgErrorCodes.E_UNSPECIFIED);
                                             }
                                         }
 
@@ -1077,7 +1077,7 @@ namespace Wave.TCG.ClientServices
                                 }
                                 catch
                                 {
-                                    throw new COMException("E_UNSPECIFIED", -10054);
+                                    throw new COMException("E_UNSPECIFIED", TcgErrorCodes.E_UNSPECIFIED);
                                 }
                             }
                         }
@@ -1152,17 +1152,17 @@ namespace Wave.TCG.ClientServices
                                     if (hr == ERROR_INVALID_PASSWORD)
                                     {
                                         errstring = "E_AUTH_FAILURE";
-                                        errorcode = -10057;
+                                        errorcode = TcgErrorCodes.E_AUTH_FAIL;
 
                                     }
                                     else if (hr == ERROR_CANCELLED)
                                     {
                                         errstring = "E_CANCEL";
-                                        errorcode = -10055;
+                                        errorcode = TcgErrorCodes.E_CANCEL;
                                     }
                                     else
                                     {
-                                        errorcode = -10054;
+                                        errorcode = TcgErrorCodes.E_UNSPECIFIED;
                                         if (e.Message != string.Empty)
                                         {
                                             errstring = e.Message;
@@ -1234,7 +1234,7 @@ namespace Wave.TCG.ClientServices
                                         case -2147220725:
                                             throw new COMException("TM_SERVICE_NOT_INITIALIZED", TM_SERVICE_NOT_INITIALIZED);
                                         case -2147220723:
-                                            throw new COMException("E_KEY_EXISTS", -10052);
+                                            throw new COMException("E_KEY_EXISTS", TcgErrorCodes.E_KEY_EXISTS);
                                         case -2147220724:
                                             MigrationManager.CTrustedKey keyToRemove = (MigrationManager.CTrustedKey)keyCol.Find(migPkg.UUID);
                                             if (keyToRemove != null)
@@ -1250,7 +1250,7 @@ namespace Wave.TCG.ClientServices
                                             }
                                             break;
                                         default:
-                                            throw new COMException("E_UNSPECIFIED", -10054);
+                                            throw new COMException("E_UNSPECIFIED", TcgErrorCodes.E_UNSPECIFIED);
                                     }
                                     // retry
                                     try
@@ -1263,7 +1263,7 @@ namespace Wave.TCG.ClientServices
                                     }
                                     catch
                                     {
-                                        throw new COMException("IFX/NTRU Clean import fails", -10054);
+                                        throw new COMException("IFX/NTRU Clean import fails", TcgErrorCodes.E_UNSPECIFIED);
                                     }
                                 }
                                 break;
@@ -1289,7 +1289,7 @@ namespace Wave.TCG.ClientServices
             }
             if (keyFound == false)
             {
-                throw new COMException("E_KEY_NOT_FOUND", -10050);
+                throw new COMException("E_KEY_NOT_FOUND", TcgErrorCodes.E_KEY_NOT_FOUND);
             }
         }
 
@@ -1297,19 +1297,19 @@ namespace Wave.TCG.ClientServices
 
         public void ImportFromXml(string xml)
         {
-            throw new COMException("E_NOT_IMPLEMENTED", -10056);
+            throw new COMException("E_NOT_IMPLEMENTED", TcgErrorCodes.E_NOT_IMPLEMENTED);
         }
 
         public void QueryAvailableMigrationPackages(out System.Guid[] UUIDs, int count)
         {
             UUIDs = null;
-            throw new COMException("E_NOT_IMPLEMENTED", -10056);
+            throw new COMException("E_NOT_IMPLEMENTED", TcgErrorCodes.E_NOT_IMPLEMENTED);
         }
 
         public void QueryAvailableMigrationPackages(out string[] keyNames, int count)
         {
             keyNames = null;
-            throw new COMException("E_NOT_IMPLEMENTED", -10056);
+            throw new COMException("E_NOT_IMPLEMENTED", TcgErrorCodes.E_NOT_IMPLEMENTED);
         }
 
         public string MigrationAuthorityUrl
@@ -1353,7 +1353,7 @@ namespace Wave.TCG.ClientServices
         {
             set
             {
-                throw new COMException("E_NOT_IMPLEMENTED", -10056);
+                throw new COMException("E_NOT_IMPLEMENTED", TcgErrorCodes.E_NOT_IMPLEMENTED);
             }
         }
         public string MigrationAuthorityCN
