@@ -111,7 +111,7 @@ namespace Wave.TCG.ClientServices
                     throw new COMException("E_TPM_INVALID_STATE", TcgErrorCodes.E_TPM_INVALID_STATE);
                 }
 
-                MigrationManager.ITrustedKeyCollection keyCol = (MigrationManager.ITrustedKeyCollection)migrMgr.GetTrustedKeyCollection();
+                MigrationManager.ITrustedKeyCollection keyCol = migrMgr.GetTrustedKeyCollection();
 
                 if (keyCol.Count == 0)
                     throw new COMException("E_NO_MIGRATABLE_KEYS", -10059);
@@ -241,7 +241,7 @@ namespace Wave.TCG.ClientServices
                             }
                         }
 
-                        migrMgr.OwnerPassword = (string)null;
+                        migrMgr.OwnerPassword = null;
                         migrMgr.SetMigrationKeyWithURL((MIGRATION_KEY_TYPE)(MigrationKeyType.ktX509Cert), Convert.ToBase64String(cert.GetRawCertData()), migrationPath);
                         IMigrationTicketCollection migrTicketCol = migrMgr.GetMigrationTicketCollection();
 
@@ -285,15 +285,15 @@ namespace Wave.TCG.ClientServices
                         for (int i = 0; i < counter; i++)
                         {
                             migrTicket = (MigrationManager.CMigrationTicket)enu.Next();
-                            string migrPubKeyStr = (string)migrTicket.PublicKey;
+                            string migrPubKeyStr = migrTicket.PublicKey;
                             migrPubKeyStr = migrPubKeyStr.Replace("\r", "");
                             migrPubKeyStr = migrPubKeyStr.Replace("\n", "");
 
                             if (migrPubKeyStr.Equals(newKeyString))
                             {
-                                migrMgr.SetMigrationTicket((MigrationManager.IMigrationTicket)migrTicket);
-                                MigrationManager.ITrustedKeyCollection colKey = (MigrationManager.ITrustedKeyCollection)migrMgr.GetTrustedKeyCollection();
-                                ITrustedKeyEnum keyEnum = (ITrustedKeyEnum)colKey.Enum();
+                                migrMgr.SetMigrationTicket(migrTicket);
+                                MigrationManager.ITrustedKeyCollection colKey = migrMgr.GetTrustedKeyCollection();
+                                ITrustedKeyEnum keyEnum = colKey.Enum();
                                 int keyCount = colKey.Count;
 
                                 for (int keyIndex = 0; keyIndex < colKey.Count; keyIndex++)
@@ -309,11 +309,11 @@ namespace Wave.TCG.ClientServices
                                         migrateKey.MigratePassword = "12345678";
 
                                         string pkgName = migrateKey.ContainerName + csp.KeyNumber.ToString();
-                                        migrPkg = (MigrationManager.CMigrationPackage)migrMgr.ExportMigrationPackage2((MigrationManager.ITrustedKey)migrateKey, pkgName, 0);
+                                        migrPkg = migrMgr.ExportMigrationPackage2(migrateKey, pkgName, 0);
 
                                         try
                                         {
-                                            ktmservice.Upload((String)migrPkg.XmlBlob);
+                                            ktmservice.Upload(migrPkg.XmlBlob);
                                         }
                                         catch
                                         {
@@ -391,11 +391,11 @@ namespace Wave.TCG.ClientServices
                     for (int i = 0; i < counter; i++)
                     {
                         migrTicket = (MigrationManager.CMigrationTicket)enu.Next();
-                        if (((MigrationManager.IMigrationTicket)migrTicket).PublicKey.Equals(ktmservice.PUBKEYMODULUS))
+                        if (migrTicket.PublicKey.Equals(ktmservice.PUBKEYMODULUS))
                         {
-                            migrMgr.SetMigrationTicket((MigrationManager.IMigrationTicket)migrTicket);
-                            MigrationManager.ITrustedKeyCollection colKey = (MigrationManager.ITrustedKeyCollection)migrMgr.GetTrustedKeyCollection();
-                            ITrustedKeyEnum keyEnum = (ITrustedKeyEnum)colKey.Enum();
+                            migrMgr.SetMigrationTicket(migrTicket);
+                            MigrationManager.ITrustedKeyCollection colKey = migrMgr.GetTrustedKeyCollection();
+                            ITrustedKeyEnum keyEnum = colKey.Enum();
                             int keyCount = colKey.Count;
 
                             for (int keyIndex = 0; keyIndex < colKey.Count; keyIndex++)
@@ -411,9 +411,9 @@ namespace Wave.TCG.ClientServices
                                     migrateKey.MigratePassword = "12345678";
 
                                     string pkgName = migrateKey.ContainerName + csp.KeyNumber.ToString();
-                                    migrPkg = (MigrationManager.CMigrationPackage)migrMgr.ExportMigrationPackage2((MigrationManager.ITrustedKey)migrateKey, pkgName, 0);
+                                    migrPkg = migrMgr.ExportMigrationPackage2(migrateKey, pkgName, 0);
 
-                                    ktmservice.UploadMP((String)migrPkg.XmlBlob);
+                                    ktmservice.UploadMP(migrPkg.XmlBlob);
                                     break;
                                 }
                             }
@@ -425,7 +425,7 @@ namespace Wave.TCG.ClientServices
             }
             catch (COMException e)
             {
-                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(Migrate): Caught exception" + e.Message, (long)0);
+                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(Migrate): Caught exception" + e.Message, 0);
                 int errorCode;
                 switch (e.ErrorCode)
                 {
@@ -472,7 +472,7 @@ namespace Wave.TCG.ClientServices
             }
             catch (Exception e)
             {
-                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(Migrate): Caught exception" + e.ToString(), (long)0);
+                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(Migrate): Caught exception" + e.ToString(), 0);
                 throw new COMException(e.Message, ExtractErrorCode(e.Message));
             }
 
@@ -518,7 +518,7 @@ namespace Wave.TCG.ClientServices
             }
             catch (System.Security.Cryptography.CryptographicException ex)
             {
-                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(Migrate): CryptographicException: " + ex.ToString(), (long)0);
+                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(Migrate): CryptographicException: " + ex.ToString(), 0);
                 throw new COMException(ex.Message, TM_CRYPTO_ERROR);
             }
             catch (COMException)
@@ -527,7 +527,7 @@ namespace Wave.TCG.ClientServices
             }
             catch (Exception e)
             {
-                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(Migrate): Caught unexpected exception: " + e.ToString(), (long)0);
+                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(Migrate): Caught unexpected exception: " + e.ToString(), 0);
                 throw new COMException(e.Message, ExtractErrorCode(e.Message));
             }
         }
@@ -637,7 +637,7 @@ namespace Wave.TCG.ClientServices
             }
             catch (Exception e)
             {
-                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(Import): Caught exception" + e.ToString(), (long)0);
+                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(Import): Caught exception" + e.ToString(), 0);
                 throw new COMException(e.Message, ExtractErrorCode(e.Message));
             }
             if (noSettingsfile == true)
@@ -712,12 +712,12 @@ namespace Wave.TCG.ClientServices
             }
             catch (COMException e)
             {
-                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(ImportWithNewGuid): Caught exception" + e.Message, (long)0);
+                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(ImportWithNewGuid): Caught exception" + e.Message, 0);
                 throw;
             }
             catch (Exception e)
             {
-                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(ImportWithNewGuid): Caught exception" + e.ToString(), (long)0);
+                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(ImportWithNewGuid): Caught exception" + e.ToString(), 0);
                 throw new COMException(e.Message, ExtractErrorCode(e.Message));
             }
             if (noSettingsfile == true)
@@ -774,7 +774,7 @@ namespace Wave.TCG.ClientServices
                             {
                                 keyFound = true;
                                 XmlNode parentUUID = node.SelectSingleNode("parentUUID");
-                                MigrationManager.ITrustedKeyCollection keyCol = (MigrationManager.ITrustedKeyCollection)migrMgr.GetTrustedKeyCollection();
+                                MigrationManager.ITrustedKeyCollection keyCol = migrMgr.GetTrustedKeyCollection();
                                 MigrationManager.CTrustedKey parentKey = (MigrationManager.CTrustedKey)keyCol.Find(parentUUID.InnerText);
                                 XmlNode pkgID = node.SelectSingleNode("pkgID");
                                 string pubKey = parentKey.B64ASN1EncodedPublicKey.ToString();
@@ -825,7 +825,7 @@ namespace Wave.TCG.ClientServices
             }
             catch (COMException e)
             {
-                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(ImportWithNewGuid): Caught exception" + e.Message, (long)0);
+                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(ImportWithNewGuid): Caught exception" + e.Message, 0);
                 switch (e.ErrorCode)
                 {
                     case -2147220735:
@@ -853,7 +853,7 @@ namespace Wave.TCG.ClientServices
             }
             catch (Exception e)
             {
-                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(ImportWithNewGuid): Caught exception" + e.ToString(), (long)0);
+                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(ImportWithNewGuid): Caught exception" + e.ToString(), 0);
                 throw new COMException(e.Message, ExtractErrorCode(e.Message));
             }
             if (noSettingsfile == true)
@@ -974,7 +974,7 @@ namespace Wave.TCG.ClientServices
                                     {
                                         keyFound = true;
 
-                                        MigrationManager.ITrustedKeyCollection keyCol = (MigrationManager.ITrustedKeyCollection)migrMgr.GetTrustedKeyCollection();
+                                        MigrationManager.ITrustedKeyCollection keyCol = migrMgr.GetTrustedKeyCollection();
 
                                         MigrationManager.CTrustedKey parentKey = (MigrationManager.CTrustedKey)keyCol.Find(parentUUID);
                                         string pubKey = parentKey.B64ASN1EncodedPublicKey;
@@ -1134,7 +1134,7 @@ namespace Wave.TCG.ClientServices
                             {
                                 keyFound = true;
                                 XmlNode parentUUID = node.SelectSingleNode("parentUUID");
-                                MigrationManager.ITrustedKeyCollection keyCol = (MigrationManager.ITrustedKeyCollection)migrMgr.GetTrustedKeyCollection();
+                                MigrationManager.ITrustedKeyCollection keyCol = migrMgr.GetTrustedKeyCollection();
                                 MigrationManager.CTrustedKey parentKey = (MigrationManager.CTrustedKey)keyCol.Find(parentUUID.InnerText);
                                 XmlNode pkgID = node.SelectSingleNode("pkgID");
                                 string pubKey = parentKey.B64ASN1EncodedPublicKey;
@@ -1279,7 +1279,7 @@ namespace Wave.TCG.ClientServices
             }
             catch (Exception e)
             {
-                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(Import): Caught exception" + e.ToString(), (long)0);
+                TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(Import): Caught exception" + e.ToString(), 0);
                 throw new COMException(e.Message, ExtractErrorCode(e.Message));
             }
 
@@ -1342,7 +1342,7 @@ namespace Wave.TCG.ClientServices
                     else
                     {
                         System.Security.Principal.WindowsPrincipal user = new System.Security.Principal.WindowsPrincipal(System.Security.Principal.WindowsIdentity.GetCurrent());
-                        TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "User: " + user.Identity.Name + " has attempted to override the Migration Authority URL.", (long)0);
+                        TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "User: " + user.Identity.Name + " has attempted to override the Migration Authority URL.", 0);
                         throw new COMException("TM_SECURITY_ERROR", TM_SECURITY_ERROR);
                     }
                 }
