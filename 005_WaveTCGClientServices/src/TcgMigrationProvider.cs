@@ -123,7 +123,7 @@ namespace Wave.TCG.ClientServices
                 {
                     string username = "";
                     string password = "";
-                    string ddomain = "";
+                    string domain = "";
 
                     string appPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                     try
@@ -162,7 +162,7 @@ namespace Wave.TCG.ClientServices
                                 UTF8Encoding decoder = new UTF8Encoding(true);
                                 if (credentialstream.Read(temp, 0, temp.Length) > 0)
                                 {
-                                    ddomain = decoder.GetString(temp);
+                                    domain = decoder.GetString(temp);
                                 }
                             }
                         }
@@ -172,12 +172,12 @@ namespace Wave.TCG.ClientServices
 
                     }
 
-                    CredDlg dlg = new CredDlg(username, ddomain);
+                    CredDlg dlg = new CredDlg(username, domain);
                     if (dlg.ShowDialog() == DialogResult.OK)
                     {
                         username = dlg.username;
                         password = dlg.password;
-                        ddomain = dlg.domain;
+                        domain = dlg.domain;
                     }
                     else
                     {
@@ -189,7 +189,7 @@ namespace Wave.TCG.ClientServices
 
                     try
                     {
-                        NetworkCredential nc = new NetworkCredential(username, password, ddomain);
+                        NetworkCredential nc = new NetworkCredential(username, password, domain);
                         ETSKTMService ktmservice = new ETSKTMService();
                         ktmservice.PreAuthenticate = true;
                         ktmservice.Url = migrationPath;
@@ -211,7 +211,7 @@ namespace Wave.TCG.ClientServices
                             }
                             using (System.IO.FileStream credentialstream = System.IO.File.Create(domainpath))
                             {
-                                byte[] domaintowrite = (new System.Text.UTF8Encoding(true)).GetBytes(ddomain);
+                                byte[] domaintowrite = (new System.Text.UTF8Encoding(true)).GetBytes(domain);
                                 credentialstream.Write(domaintowrite, 0, domaintowrite.Length);     // write unencrypted
                             }
                         }
@@ -885,7 +885,7 @@ namespace Wave.TCG.ClientServices
                     //Use Network
                     string username = "";
                     string password = "";
-                    string ddomain = "";
+                    string domain = "";
 
                     string appPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                     try
@@ -918,7 +918,7 @@ namespace Wave.TCG.ClientServices
                             {
                                 byte[] temp = new byte[1024];
                                 UTF8Encoding decoder = new UTF8Encoding(true);
-                                if (credentialstream.Read(temp, 0, temp.Length) > 0) ddomain = decoder.GetString(temp);
+                                if (credentialstream.Read(temp, 0, temp.Length) > 0) domain = decoder.GetString(temp);
                             }
                         }
                     }
@@ -926,12 +926,12 @@ namespace Wave.TCG.ClientServices
                     {
                     }
 
-                    CredDlg dlg = new CredDlg( username, ddomain);
+                    CredDlg dlg = new CredDlg( username, domain);
                     if (dlg.ShowDialog() == DialogResult.OK)
                     {
                         username = dlg.username;
                         password = dlg.password;
-                        ddomain = dlg.domain;
+                        domain = dlg.domain;
                     }
                     else
                     {
@@ -942,7 +942,7 @@ namespace Wave.TCG.ClientServices
                     try
                     {
 
-                        NetworkCredential nc = new NetworkCredential(username, password, ddomain);
+                        NetworkCredential nc = new NetworkCredential(username, password, domain);
 
                         ETSKTMService ktmservice = new ETSKTMService();
                         ktmservice.PreAuthenticate = true;
@@ -1093,7 +1093,7 @@ namespace Wave.TCG.ClientServices
                             }
                             using (System.IO.FileStream credentialstream = System.IO.File.Create(domainpath))
                             {
-                                byte[] domaintowrite = (new System.Text.UTF8Encoding(true)).GetBytes(ddomain);
+                                byte[] domaintowrite = (new System.Text.UTF8Encoding(true)).GetBytes(domain);
                                 credentialstream.Write(domaintowrite, 0, domaintowrite.Length);     // write un encrypted!
                             }
                         }
