@@ -46,20 +46,20 @@ namespace Wave.TCG.ClientServices
 				switch( errorCode )
 				{
 					case TrustedPlatformManager.PLATFORM_MANAGER_ERRORS.E_TPM_INVALID_STATE :
-						throw new System.Runtime.InteropServices.COMException( "E_TPM_INVALID_STATE", -10058 ) ;
+						throw new System.Runtime.InteropServices.COMException( "E_TPM_INVALID_STATE", TcgErrorCodes.E_TPM_INVALID_STATE ) ;
 					case TrustedPlatformManager.PLATFORM_MANAGER_ERRORS.E_AUTH_FAIL :
-						throw new System.Runtime.InteropServices.COMException( "E_AUTH_FAIL", -10057 ) ;
+						throw new System.Runtime.InteropServices.COMException( "E_AUTH_FAIL", TcgErrorCodes.E_AUTH_FAIL ) ;
 					case TrustedPlatformManager.PLATFORM_MANAGER_ERRORS.E_CANCEL :
-						throw new System.Runtime.InteropServices.COMException( "E_CANCEL", -10055 ) ;
+						throw new System.Runtime.InteropServices.COMException( "E_CANCEL", TcgErrorCodes.E_CANCEL ) ;
 					case TrustedPlatformManager.PLATFORM_MANAGER_ERRORS.E_BAD_PARAMETER :
-						throw new System.Runtime.InteropServices.COMException( "E_BAD_PARAMETER", -10051 ) ;
+						throw new System.Runtime.InteropServices.COMException( "E_BAD_PARAMETER", TcgErrorCodes.E_BAD_PARAMETER ) ;
 					// Any other TPM error is reported as -10054, keeping the original message when
 					// it is not empty.
 					default :
 						if ( comEx.Message != System.String.Empty )
-							throw new System.Runtime.InteropServices.COMException( comEx.Message, -10054 ) ;
+							throw new System.Runtime.InteropServices.COMException( comEx.Message, TcgErrorCodes.E_UNSPECIFIED ) ;
 
-						throw new System.Runtime.InteropServices.COMException( "E_UNSPECIFIED", -10054 ) ;
+						throw new System.Runtime.InteropServices.COMException( "E_UNSPECIFIED", TcgErrorCodes.E_UNSPECIFIED ) ;
 				}
 			}
 			catch ( System.Exception ex )
@@ -67,9 +67,9 @@ namespace Wave.TCG.ClientServices
 				// Non-COM failures are also reported as -10054, with "E_UNSPECIFIED" when the
 				// message is empty.
 				if ( ex.Message.Length > 0 )
-					throw new System.Runtime.InteropServices.COMException( ex.Message, -10054 ) ;
+					throw new System.Runtime.InteropServices.COMException( ex.Message, TcgErrorCodes.E_UNSPECIFIED ) ;
 
-				throw new System.Runtime.InteropServices.COMException( "E_UNSPECIFIED", -10054 ) ;
+				throw new System.Runtime.InteropServices.COMException( "E_UNSPECIFIED", TcgErrorCodes.E_UNSPECIFIED ) ;
 			}	
 		}
 
@@ -93,26 +93,26 @@ namespace Wave.TCG.ClientServices
 				switch( errorCode )
 				{
 					case TrustedPlatformManager.PLATFORM_MANAGER_ERRORS.E_TPM_INVALID_STATE :
-						throw new System.Runtime.InteropServices.COMException( "E_TPM_INVALID_STATE", -10058 ) ;
+						throw new System.Runtime.InteropServices.COMException( "E_TPM_INVALID_STATE", TcgErrorCodes.E_TPM_INVALID_STATE ) ;
 					case TrustedPlatformManager.PLATFORM_MANAGER_ERRORS.E_AUTH_FAIL :
-						throw new System.Runtime.InteropServices.COMException( "E_AUTH_FAIL", -10057 ) ;
+						throw new System.Runtime.InteropServices.COMException( "E_AUTH_FAIL", TcgErrorCodes.E_AUTH_FAIL ) ;
 					case TrustedPlatformManager.PLATFORM_MANAGER_ERRORS.E_CANCEL :
-						throw new System.Runtime.InteropServices.COMException( "E_CANCEL", -10055 ) ;
+						throw new System.Runtime.InteropServices.COMException( "E_CANCEL", TcgErrorCodes.E_CANCEL ) ;
 					case TrustedPlatformManager.PLATFORM_MANAGER_ERRORS.E_BAD_PARAMETER :
-						throw new System.Runtime.InteropServices.COMException( "E_BAD_PARAMETER", -10051 ) ;
+						throw new System.Runtime.InteropServices.COMException( "E_BAD_PARAMETER", TcgErrorCodes.E_BAD_PARAMETER ) ;
 					default :
 						if ( comEx.Message != System.String.Empty )
-							throw new System.Runtime.InteropServices.COMException( comEx.Message, -10054 ) ;
+							throw new System.Runtime.InteropServices.COMException( comEx.Message, TcgErrorCodes.E_UNSPECIFIED ) ;
 
-						throw new System.Runtime.InteropServices.COMException( "E_UNSPECIFIED", -10054 ) ;
+						throw new System.Runtime.InteropServices.COMException( "E_UNSPECIFIED", TcgErrorCodes.E_UNSPECIFIED ) ;
 				}
 			}
 			catch ( System.Exception ex )
 			{
 				if ( ex.Message.Length > 0 )
-					throw new System.Runtime.InteropServices.COMException( ex.Message, -10054 ) ;
+					throw new System.Runtime.InteropServices.COMException( ex.Message, TcgErrorCodes.E_UNSPECIFIED ) ;
 
-				throw new System.Runtime.InteropServices.COMException( "E_UNSPECIFIED", -10054 ) ;
+				throw new System.Runtime.InteropServices.COMException( "E_UNSPECIFIED", TcgErrorCodes.E_UNSPECIFIED ) ;
 			}	
 		}
 		/// <summary>
@@ -132,26 +132,26 @@ namespace Wave.TCG.ClientServices
 				switch( errorCode )
 				{
 					case TrustedPlatformManager.PLATFORM_MANAGER_ERRORS.E_TPM_INVALID_STATE :
-						throw new System.Runtime.InteropServices.COMException( "E_TPM_INVALID_STATE", -10058 ) ;
+						throw new System.Runtime.InteropServices.COMException( "E_TPM_INVALID_STATE", TcgErrorCodes.E_TPM_INVALID_STATE ) ;
 					case TrustedPlatformManager.PLATFORM_MANAGER_ERRORS.E_AUTH_FAIL :
-						throw new System.Runtime.InteropServices.COMException( "E_AUTH_FAIL", -10057 ) ;
+						throw new System.Runtime.InteropServices.COMException( "E_AUTH_FAIL", TcgErrorCodes.E_AUTH_FAIL ) ;
 					case TrustedPlatformManager.PLATFORM_MANAGER_ERRORS.E_CANCEL :
-						throw new System.Runtime.InteropServices.COMException( "E_CANCEL", -10055 ) ;
+						throw new System.Runtime.InteropServices.COMException( "E_CANCEL", TcgErrorCodes.E_CANCEL ) ;
 					case TrustedPlatformManager.PLATFORM_MANAGER_ERRORS.E_BAD_PARAMETER :
-						throw new System.Runtime.InteropServices.COMException( "E_BAD_PARAMETER", -10051 ) ;
+						throw new System.Runtime.InteropServices.COMException( "E_BAD_PARAMETER", TcgErrorCodes.E_BAD_PARAMETER ) ;
 					default :
 						if ( comEx.Message != System.String.Empty )
-							throw new System.Runtime.InteropServices.COMException( comEx.Message, -10054 ) ;
+							throw new System.Runtime.InteropServices.COMException( comEx.Message, TcgErrorCodes.E_UNSPECIFIED ) ;
 
-						throw new System.Runtime.InteropServices.COMException( "E_UNSPECIFIED", -10054 ) ;
+						throw new System.Runtime.InteropServices.COMException( "E_UNSPECIFIED", TcgErrorCodes.E_UNSPECIFIED ) ;
 				}
 			}
 			catch ( System.Exception ex )
 			{
 				if ( ex.Message.Length > 0 )
-					throw new System.Runtime.InteropServices.COMException( ex.Message, -10054 ) ;
+					throw new System.Runtime.InteropServices.COMException( ex.Message, TcgErrorCodes.E_UNSPECIFIED ) ;
 
-				throw new System.Runtime.InteropServices.COMException( "E_UNSPECIFIED", -10054 ) ;
+				throw new System.Runtime.InteropServices.COMException( "E_UNSPECIFIED", TcgErrorCodes.E_UNSPECIFIED ) ;
 			}	
 		}
 
