@@ -543,7 +543,7 @@ namespace Wave.TCG.ClientServices
             if (admin.TpmEnabled == false || admin.TpmOwned == false || admin.TpmActivated == false)
                 throw new COMException("E_TPM_INVALID_STATE", TcgErrorCodes.E_TPM_INVALID_STATE);
 
-            bool noSettingsfile = false;
+            bool noArchiveFile = false;
             bool keyFound = false;
             try
             {
@@ -577,7 +577,7 @@ namespace Wave.TCG.ClientServices
 
                     if (System.IO.File.Exists( migrationPath) == false)
                     {
-                        noSettingsfile = true;
+                        noArchiveFile = true;
                     }
                     else
                     {
@@ -640,7 +640,7 @@ namespace Wave.TCG.ClientServices
                 TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(Import): Caught exception" + e.ToString(), 0);
                 throw new COMException(e.Message, ExtractErrorCode(e.Message));
             }
-            if (noSettingsfile == true)
+            if (noArchiveFile == true)
             {
                 throw new COMException("TM_CANNOT_OPEN_ARCHIVE_FILE", TM_CANNOT_OPEN_ARCHIVE_FILE);
             }
@@ -657,7 +657,7 @@ namespace Wave.TCG.ClientServices
             if (admin.TpmEnabled == false || admin.TpmOwned == false || admin.TpmActivated == false)
                 throw new COMException("E_TPM_INVALID_STATE", TcgErrorCodes.E_TPM_INVALID_STATE);
 
-            bool noSettingsfile = false;
+            bool noArchiveFile = false;
             bool keyFound = false;
             try
             {
@@ -672,7 +672,7 @@ namespace Wave.TCG.ClientServices
 
                     if (System.IO.File.Exists(migrationPath) == false)
                     {
-                        noSettingsfile = true;
+                        noArchiveFile = true;
                     }
                     else
                     {
@@ -720,7 +720,7 @@ namespace Wave.TCG.ClientServices
                 TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(ImportWithNewGuid): Caught exception" + e.ToString(), 0);
                 throw new COMException(e.Message, ExtractErrorCode(e.Message));
             }
-            if (noSettingsfile == true)
+            if (noArchiveFile == true)
             {
                 throw new COMException("TM_CANNOT_OPEN_ARCHIVE_FILE", TM_CANNOT_OPEN_ARCHIVE_FILE);
             }
@@ -738,7 +738,7 @@ namespace Wave.TCG.ClientServices
             if (admin.TpmEnabled == false || admin.TpmOwned == false || admin.TpmActivated == false)
                 throw new COMException("E_TPM_INVALID_STATE", TcgErrorCodes.E_TPM_INVALID_STATE);
 
-            bool noSettingsfile = false;
+            bool noArchiveFile = false;
             bool keyFound = false;
             try
             {
@@ -753,7 +753,7 @@ namespace Wave.TCG.ClientServices
 
                     if (System.IO.File.Exists(migrationPath) == false)
                     {
-                        noSettingsfile = true;
+                        noArchiveFile = true;
                     }
                     else
                     {
@@ -856,7 +856,7 @@ namespace Wave.TCG.ClientServices
                 TCGLog.WriteLogEntry(TCGLogLevel.LOG_ERROR, "TcgMigrationProvider(ImportWithNewGuid): Caught exception" + e.ToString(), 0);
                 throw new COMException(e.Message, ExtractErrorCode(e.Message));
             }
-            if (noSettingsfile == true)
+            if (noArchiveFile == true)
             {
                 throw new COMException("TM_CANNOT_OPEN_ARCHIVE_FILE", TM_CANNOT_OPEN_ARCHIVE_FILE);
             }
@@ -876,7 +876,7 @@ namespace Wave.TCG.ClientServices
             if (admin.TpmEnabled == false || admin.TpmOwned == false || admin.TpmActivated == false)
                 throw new COMException("E_TPM_INVALID_STATE", TcgErrorCodes.E_TPM_INVALID_STATE);
 
-            bool noSettingsfile = false;
+            bool noArchiveFile = false;
             bool keyFound = false;
             try
             {
@@ -1113,7 +1113,7 @@ namespace Wave.TCG.ClientServices
 
                     if (System.IO.File.Exists(migrationPath) == false)
                     {
-                        noSettingsfile = true;
+                        noArchiveFile = true;
                     }
                     else
                     {
@@ -1283,7 +1283,7 @@ namespace Wave.TCG.ClientServices
                 throw new COMException(e.Message, ExtractErrorCode(e.Message));
             }
 
-            if (noSettingsfile == true)
+            if (noArchiveFile == true)
             {
                 throw new COMException("TM_CANNOT_OPEN_ARCHIVE_FILE", TM_CANNOT_OPEN_ARCHIVE_FILE);
             }
