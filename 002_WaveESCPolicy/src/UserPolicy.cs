@@ -237,7 +237,7 @@ namespace Wave.ESC.Policy
             int retval = 0;
             try
             {
-                String temp = "";
+                String logonPolicy = "";
                 // Throws when no preferences were loaded or LogonPolicy is absent, giving -1.
                 Policy p = this.machinePreferences["LogonPolicy"];
                 bool modifiable = p.IsModifiable;
@@ -247,30 +247,30 @@ namespace Wave.ESC.Policy
                 switch (creds)
                 {
                     case (1):
-                        temp = "PWD";
+                        logonPolicy = "PWD";
                         break;
                     case (3):
                     case (5):
                     case (7):
-                        temp = "PWD & PKI";
+                        logonPolicy = "PWD & PKI";
                         break;
                     case (2):
-                        temp = "PKI";
+                        logonPolicy = "PKI";
                         break;
                     case (4):
                     case (6):
-                        temp = "PKI";
+                        logonPolicy = "PKI";
                         break;
                     case (8):
-                        temp = "BIO";
+                        logonPolicy = "BIO";
                         break;
                     case (10):
                     case (12):
                     case (14):
-                        temp = "PKI & BIO";
+                        logonPolicy = "PKI & BIO";
                         break;
                     case (9):
-                        temp = "PWD & BIO";
+                        logonPolicy = "PWD & BIO";
                         break;
                     case (0):
                         break;
@@ -280,7 +280,7 @@ namespace Wave.ESC.Policy
 
                 // The setter swallows write errors, so 0 is returned even when the registry was
                 // not changed.
-                p.Value = temp;
+                p.Value = logonPolicy;
                 m_requiredCreds = creds;
             }
             catch
@@ -341,7 +341,7 @@ namespace Wave.ESC.Policy
 
             try
             {
-                String temp = String.Empty;
+                String logonPolicy = String.Empty;
                 Policy p = null;
                 if (machinePreferences != null)
                     p = machinePreferences["LogonPolicy"];
@@ -368,96 +368,96 @@ namespace Wave.ESC.Policy
                 // joined.
                 bool done = false;
                 if ((required & CRED_PASSWORD) != 0)
-                    temp += "PWD";
+                    logonPolicy += "PWD";
                 if ((required & CRED_SMARTCARD) != 0)
                 {
-                    if (!temp.Equals(String.Empty))
+                    if (!logonPolicy.Equals(String.Empty))
                     {
-                        temp += " & PKI";
+                        logonPolicy += " & PKI";
                         done = true;
                     }
                     else
-                        temp += "PKI";
+                        logonPolicy += "PKI";
                 }
                 // The smartcard and TPM bits both produce "PKI"; if only PKI is present so far,
                 // the string stays "PKI" instead of repeating it.
                 if (!done && (required & CRED_TPM_PKI) != 0)
                 {
-                    if (!temp.Equals(String.Empty))
+                    if (!logonPolicy.Equals(String.Empty))
                     {
-                        if (temp.Equals("PKI"))
+                        if (logonPolicy.Equals("PKI"))
                         {
-                            temp = String.Empty;
-                            temp += "PKI";
+                            logonPolicy = String.Empty;
+                            logonPolicy += "PKI";
                         }
                         else
                         {
-                            temp += " & PKI";
+                            logonPolicy += " & PKI";
                             done = true;
                         }
                     }
                     else
-                        temp += "PKI";
+                        logonPolicy += "PKI";
                 }
                 if (!done && (required & CRED_FINGERPRINT) != 0)
                 {
-                    if (!temp.Equals(String.Empty))
+                    if (!logonPolicy.Equals(String.Empty))
                     {
-                        temp += " & BIO";
+                        logonPolicy += " & BIO";
                         done = true;
                     }
                     else
-                        temp += "BIO";
+                        logonPolicy += "BIO";
                 }
                 // Each optional token is skipped if the required part already equals it, e.g.
                 // required PWD plus optional PWD stays "PWD".
                 if (!done && (optional & CRED_PASSWORD) != 0)
                 {
 
-                    if (!temp.Equals(String.Empty))
+                    if (!logonPolicy.Equals(String.Empty))
                     {
-                        if (!temp.Equals("PWD"))
-                            temp += " | PWD";
+                        if (!logonPolicy.Equals("PWD"))
+                            logonPolicy += " | PWD";
                         done = true;
                     }
                     else
-                        temp += "PWD";
+                        logonPolicy += "PWD";
 
                 }
                 if (!done && (optional & CRED_SMARTCARD) != 0)
                 {
-                    if (!temp.Equals(String.Empty))
+                    if (!logonPolicy.Equals(String.Empty))
                     {
-                        if (!temp.Equals("PKI"))
-                            temp += " | PKI";
+                        if (!logonPolicy.Equals("PKI"))
+                            logonPolicy += " | PKI";
                         done = true;
                     }
                     else
-                        temp += "PKI";
+                        logonPolicy += "PKI";
 
                 }
                 if (!done && (optional & CRED_TPM_PKI) != 0)
                 {
-                    if (!temp.Equals(String.Empty))
+                    if (!logonPolicy.Equals(String.Empty))
                     {
-                        if (!temp.Equals("PKI"))
-                            temp += " | PKI";
+                        if (!logonPolicy.Equals("PKI"))
+                            logonPolicy += " | PKI";
                         done = true;
                     }
                     else
-                        temp += "PKI";
+                        logonPolicy += "PKI";
                 }
                 if (!done && (optional & CRED_FINGERPRINT) != 0)
                 {
-                    if (!temp.Equals(String.Empty))
+                    if (!logonPolicy.Equals(String.Empty))
                     {
-                        if (!temp.Equals("BIO"))
-                            temp += " | BIO";
+                        if (!logonPolicy.Equals("BIO"))
+                            logonPolicy += " | BIO";
                     }
                     else
-                        temp += "BIO";
+                        logonPolicy += "BIO";
                 }
-                p.Value = temp;
+                p.Value = logonPolicy;
                 // The setter does not throw; a failed write leaves Value null, and all state stays
                 // as it was.
                 if (p.Value == null)
