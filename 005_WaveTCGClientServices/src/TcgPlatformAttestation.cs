@@ -1,6 +1,7 @@
 using System;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
+using Wave.TCG.CSPHelper;
 
 using Microsoft.Win32;
 
@@ -31,11 +32,11 @@ namespace Wave.TCG.ClientServices
 				// name the wrapper generated. The wrapper's name is always the one returned.
 				if (keyName == null)
 				{
-					this.LoadKey(intKeyName, (int)StorageType.STORAGE_MACHINE);
+					this.LoadKey(intKeyName, KEY_SPEC.KEYSPEC_SIGNATURE);
 				}
 				else
 				{
-					this.LoadKey(keyName, (int)StorageType.STORAGE_MACHINE);
+					this.LoadKey(keyName, KEY_SPEC.KEYSPEC_SIGNATURE);
 				}
 
 				return intKeyName;
@@ -171,7 +172,7 @@ namespace Wave.TCG.ClientServices
 
 			if (!this.IsKeyLoaded())
 			{
-				this.LoadKey(keyName, (int)StorageType.STORAGE_MACHINE);
+				this.LoadKey(keyName, KEY_SPEC.KEYSPEC_SIGNATURE);
 			}
 			else
 			{
@@ -179,7 +180,7 @@ namespace Wave.TCG.ClientServices
 				// culture-sensitive, and the machine store is always used.
 				if (keyName.CompareTo(this.Name) != 0)
 				{
-					this.LoadKey(keyName, (int)StorageType.STORAGE_MACHINE);
+					this.LoadKey(keyName, KEY_SPEC.KEYSPEC_SIGNATURE);
 				}
 			}
 			return Quote2(TPMOwnerPassword, xData, out tbqData, out composite, out versionInfo);
